@@ -1523,12 +1523,12 @@ internal static class CabinBuilder
                 break;
             case "Counter": Top(new(0, .89f, .02f), new(2.5f, .07f, .66f), new(-.6f, 1, .05f), new(.6f, 1, .05f)); break;
             case "SlabTable": Top(new(0, .76f, 0), new(2.4f, .11f, .95f), new(-.75f, .92f, .05f), new(.75f, .92f, -.1f)); break;
-            case "Nightstand": Top(new(0, .28f, 0), new(.45f, .55f, .4f), new(-.08f, .65f, .02f)); break;
-            case "Dresser": Top(new(0, .45f, 0), new(1.26f, .9f, .54f), new(.3f, 1.02f, 0)); break;
-            case "Crate": Top(new(0, .3f, 0), new(.7f, .6f, .7f), new(0, .72f, 0)); break;
+            case "Nightstand": Top(new(0, .28f, 0), new(.45f, .55f, .4f), new Vector3(-.08f, .65f, .02f)); break;
+            case "Dresser": Top(new(0, .45f, 0), new(1.26f, .9f, .54f), new Vector3(.3f, 1.02f, 0)); break;
+            case "Crate": Top(new(0, .3f, 0), new(.7f, .6f, .7f), new Vector3(0, .72f, 0)); break;
             case "Chest":
                 // Only the floor of the chest's case gets a surface and a spot; the lid is decor.
-                Top(new(0, .06f, 0), new(1, .08f, .55f), new(0, .18f, 0));  // the case floor; the lid is decor
+                Top(new(0, .06f, 0), new(1, .08f, .55f), new Vector3(0, .18f, 0));  // the case floor; the lid is decor
                 MakeOpenable(g);
                 break;
         }

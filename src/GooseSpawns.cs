@@ -1,7 +1,8 @@
 /*
  * Adds the goose to each level's spawn lists by a configurable rarity, spawns a delayed morning
  * goose on the lake level, and can force one test goose near the ship. Each goose records in its
- * powerPool which enemy power budget paid for it: 0 means not yet tagged, 1 outside, 2 daytime.
+ * powerPool which enemy power budget paid for it: 0 means not yet tagged, 1 outside, 2 daytime,
+ * 3 a gaggle companion that no budget paid for.
  * The spawn postfixes set that tag, and the despawn prefix reads it to move the goose's power
  * between the daytime and outside totals. Both keys and the daytimeSpawned set are static, so they
  * persist across landings.
@@ -14,7 +15,6 @@ using BepInEx.Logging;
 using DunGen;
 using GameNetcodeStuff;
 using HarmonyLib;
-using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
@@ -38,6 +38,16 @@ namespace LakeNoodle
     /// </summary>
     internal static class GooseSpawns
     {
+        /// <summary>
+        /// Pool tags beyond 0, 1 and 2: a gaggle companion is paid from no power budget (it counts
+        /// only against the day's cap), so PowerFix moves no power for it and TagDay/TagOut leave
+        /// it alone.
+        /// </summary>
+        internal static class Kind
+        {
+            internal const int GaggleCompanion = 3;
+        }
+
         /// <summary>
         /// Holds the map seed of the last test spawn, so the test goose appears once per seed
         /// however often the postfix runs.
