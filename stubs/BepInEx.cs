@@ -40,7 +40,7 @@ namespace BepInEx
     {
         public BepInPlugin Info { get; }
         protected ManualLogSource Logger { get; }
-        protected ConfigFile Config { get; }
+        public ConfigFile Config { get; }
         protected BaseUnityPlugin()
         {
             Info = GetType().GetCustomAttribute<BepInPlugin>() ?? throw new InvalidOperationException("missing BepInPlugin attribute on " + GetType());
@@ -134,6 +134,11 @@ namespace BepInEx.Configuration
                 Text(defaultValue), () => Text(e.Value));
             Save();
             return e;
+        }
+        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
+        {
+            entry = bound.TryGetValue((section, key), out var b) ? b.entry as ConfigEntry<T> : null;
+            return entry != null;
         }
         static string Text(object v) => v is bool b ? (b ? "true" : "false") : Convert.ToString(v, CultureInfo.InvariantCulture);
 

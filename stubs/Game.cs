@@ -14,7 +14,7 @@ using UnityEngine.Events;
 
 // ---- Rounds, levels, the terminal ----
 
-public class StartOfRound : NetworkBehaviour
+public partial class StartOfRound : NetworkBehaviour
 {
     public static StartOfRound Instance;
     public SelectableLevel[] levels = new SelectableLevel[0];
@@ -36,7 +36,7 @@ public class StartOfRound : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void SwitchMapMonitorPurpose(bool displayInfo = false) { }
 }
 
-public class RoundManager : NetworkBehaviour
+public partial class RoundManager : NetworkBehaviour
 {
     public static RoundManager Instance;
     public GameObject[] outsideAINodes = new GameObject[0];
@@ -46,35 +46,23 @@ public class RoundManager : NetworkBehaviour
     public bool dungeonFinishedGeneratingForAllPlayers;
     public float currentDaytimeEnemyPower, currentOutsideEnemyPower;
 
-    public GameObject[] GetOutsideAINodes(bool forceUpdate = false) => outsideAINodes;
-    public NetworkObjectReference SpawnEnemyGameObject(Vector3 spawnPosition, float yRot, int enemyNumber, EnemyType enemyType = null) => default;
-    public void PlayAudibleNoise(Vector3 noisePosition, float noiseRange = 10f, float noiseLoudness = 0.5f,
-        int timesPlayedInSameSpot = 0, bool noiseIsInsideClosedShip = false, int noiseID = 0) { }
 
-    [MethodImpl(MethodImplOptions.NoInlining)] public void LoadNewLevel(int randomSeed, SelectableLevel newLevel) { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void GenerateNewFloor() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void FinishGeneratingLevel() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void RefreshEnemyVents() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SpawnRandomDaytimeEnemy() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SpawnRandomOutsideEnemy() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void DespawnEnemyGameObject(NetworkObjectReference enemyNetworkObject) { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void UnloadSceneObjectsEarly() { }
 }
 
-public class GameNetworkManager : MonoBehaviour
+public partial class GameNetworkManager : MonoBehaviour
 {
     public static GameNetworkManager Instance;
     public PlayerControllerB localPlayerController;
     [MethodImpl(MethodImplOptions.NoInlining)] public void Disconnect() { }
 }
 
-public class TimeOfDay : NetworkBehaviour
+public partial class TimeOfDay : NetworkBehaviour
 {
     public static TimeOfDay Instance;
     public float normalizedTimeOfDay;
 }
 
-public class SelectableLevel : ScriptableObject
+public partial class SelectableLevel : ScriptableObject
 {
     public string PlanetName, sceneName, LevelDescription, riskLevel, levelIconString;
     public int levelID, minScrap, maxScrap, minTotalScrapValue, maxTotalScrapValue;
@@ -118,16 +106,14 @@ public class SpawnableOutsideObjectWithRarity { }
 public class RandomWeatherWithVariables { }
 public class EndOfGameStats { public int daysSpent; }
 
-public class Terminal : NetworkBehaviour
+public partial class Terminal : NetworkBehaviour
 {
     public TerminalNodesList terminalNodes;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Start() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void BeginUsingTerminal() { }
 }
 
-public class TerminalNodesList : ScriptableObject { public TerminalKeyword[] allKeywords = new TerminalKeyword[0]; }
+public partial class TerminalNodesList : ScriptableObject { public TerminalKeyword[] allKeywords = new TerminalKeyword[0]; }
 
-public class TerminalKeyword : ScriptableObject
+public partial class TerminalKeyword : ScriptableObject
 {
     public string word;
     public bool isVerb;
@@ -135,7 +121,7 @@ public class TerminalKeyword : ScriptableObject
     public TerminalKeyword defaultVerb;
 }
 
-public class TerminalNode : ScriptableObject
+public partial class TerminalNode : ScriptableObject
 {
     public string displayText, creatureName;
     public bool clearPreviousText;
@@ -153,7 +139,7 @@ public class CompatibleNoun
 
 public enum CauseOfDeath { Unknown, Bludgeoning }
 
-public class EnemyType : ScriptableObject
+public partial class EnemyType : ScriptableObject
 {
     public string enemyName;
     public GameObject enemyPrefab;
@@ -165,7 +151,7 @@ public class EnemyType : ScriptableObject
 
 public class EnemyBehaviourState { public string name; }
 
-public class EnemyAI : NetworkBehaviour
+public partial class EnemyAI : NetworkBehaviour
 {
     public EnemyType enemyType;
     public NavMeshAgent agent;
@@ -178,7 +164,7 @@ public class EnemyAI : NetworkBehaviour
     public bool isEnemyDead, isOutside;
 
     public virtual void Start() { agent = GetComponent<NavMeshAgent>(); }
-    public virtual void Update() { }
+    public virtual void Update() => TickAI();
     public virtual void DoAIInterval() { }
     public virtual void OnDestroy() { }
     public virtual void EnableEnemyMesh(bool enable, bool overrideDoNotSet = false, bool tamperWithMeshes = false) { }
@@ -201,7 +187,7 @@ public class EnemyAI : NetworkBehaviour
     }
 }
 
-public class EnemyAICollisionDetect : MonoBehaviour { public EnemyAI mainScript; }
+public partial class EnemyAICollisionDetect : MonoBehaviour { public EnemyAI mainScript; }
 
 public static class WalkieTalkie
 {
@@ -210,7 +196,7 @@ public static class WalkieTalkie
 
 // ---- Items ----
 
-public class Item : ScriptableObject
+public partial class Item : ScriptableObject
 {
     public string itemName, grabAnim, useAnim, pocketAnim, throwAnim;
     public string[] toolTips = new string[0];
@@ -227,9 +213,9 @@ public class Item : ScriptableObject
     public bool holdButtonUse, itemIsTrigger, saveItemVariable, isDefensiveWeapon, requiresBattery;
 }
 
-public class AllItemsList : ScriptableObject { public List<Item> itemsList = new(); }
+public partial class AllItemsList : ScriptableObject { public List<Item> itemsList = new(); }
 
-public class GrabbableObject : NetworkBehaviour
+public partial class GrabbableObject : NetworkBehaviour
 {
     public Item itemProperties;
     public MeshRenderer mainObjectRenderer;
@@ -238,10 +224,10 @@ public class GrabbableObject : NetworkBehaviour
     public virtual void Start() { }
 }
 
-public class PhysicsProp : GrabbableObject { }
-public class LungProp : GrabbableObject { }
+public partial class PhysicsProp : GrabbableObject { }
+public partial class LungProp : GrabbableObject { }
 
-public class Shovel : GrabbableObject
+public partial class Shovel : GrabbableObject
 {
     public AudioSource shovelAudio;
     public AudioClip reelUp, swing;
@@ -249,7 +235,7 @@ public class Shovel : GrabbableObject
     public int shovelHitForce = 1;
 }
 
-public class NoisemakerProp : GrabbableObject
+public partial class NoisemakerProp : GrabbableObject
 {
     public AudioSource noiseAudio, noiseAudioFar;
     public AudioClip[] noiseSFX = new AudioClip[0], noiseSFXFar = new AudioClip[0];
@@ -258,27 +244,27 @@ public class NoisemakerProp : GrabbableObject
 
 // ---- Map markers and props ----
 
-public class SpawnSyncedObject : MonoBehaviour { public GameObject spawnPrefab; }
-public class RandomMapObject : MonoBehaviour { }
+public partial class SpawnSyncedObject : MonoBehaviour { public GameObject spawnPrefab; }
+public partial class RandomMapObject : MonoBehaviour { }
 
-public class RandomScrapSpawn : MonoBehaviour
+public partial class RandomScrapSpawn : MonoBehaviour
 {
     public Transform spawnWithParent;
     public bool spawnedItemsCopyPosition;
     public float itemSpawnRange;
 }
 
-public class ScanNodeProperties : MonoBehaviour
+public partial class ScanNodeProperties : MonoBehaviour
 {
     public string headerText, subText;
     public int nodeType, minRange, maxRange, creatureScanID;
     public bool requiresLineOfSight;
 }
 
-public class EnemyVent : NetworkBehaviour { public Transform floorNode; }
-public class BreakerBox : NetworkBehaviour { }
+public partial class EnemyVent : NetworkBehaviour { public Transform floorNode; }
+public partial class BreakerBox : NetworkBehaviour { }
 
-public class EntranceTeleport : NetworkBehaviour
+public partial class EntranceTeleport : NetworkBehaviour
 {
     public Transform entrancePoint;
     public bool isEntranceToBuilding;
@@ -292,10 +278,10 @@ public class EntranceTeleport : NetworkBehaviour
     }
 }
 
-public class InteractEvent : UnityEvent<PlayerControllerB> { }
-public class InteractEventFloat : UnityEvent<float> { }
+public partial class InteractEvent : UnityEvent<PlayerControllerB> { }
+public partial class InteractEventFloat : UnityEvent<float> { }
 
-public class InteractTrigger : NetworkBehaviour
+public partial class InteractTrigger : NetworkBehaviour
 {
     public bool interactable = true, oneHandedItemAllowed = true, twoHandedItemAllowed, holdInteraction, interactCooldown = true;
     public float timeToHold = 0.5f, cooldownTime = 1f;
@@ -307,7 +293,7 @@ public class InteractTrigger : NetworkBehaviour
 
 namespace GameNetcodeStuff
 {
-    public class PlayerControllerB : NetworkBehaviour
+    public partial class PlayerControllerB : NetworkBehaviour
     {
         public ulong playerClientId;
         public int health = 100;

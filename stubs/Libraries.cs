@@ -11,12 +11,14 @@ namespace LethalLib.Modules
 {
     public static class NetworkPrefabs
     {
-        // An inactive, scene-surviving object with a NetworkObject: a prefab that does not run until instantiated.
+        static GameObject holder;
+        // An object with a NetworkObject under an inactive, scene-surviving holder: a prefab that does not run until
+        // instantiated, and whose instances are active.
         public static GameObject CreateNetworkPrefab(string name)
         {
+            if (!holder) { holder = new GameObject("NetworkPrefabs"); holder.SetActive(false); UnityEngine.Object.DontDestroyOnLoad(holder); }
             var go = new GameObject(name);
-            go.SetActive(false);
-            UnityEngine.Object.DontDestroyOnLoad(go);
+            go.transform.SetParent(holder.transform, false);
             go.AddComponent<Unity.Netcode.NetworkObject>();
             return go;
         }
@@ -26,6 +28,8 @@ namespace LethalLib.Modules
     {
         public static List<Item> Registered = new();
         public static void RegisterItem(Item plainItem) => Registered.Add(plainItem);
+        /// <summary>Host-side, at game start: the registered items join the game's item list.</summary>
+        public static void AddToGame(StartOfRound sor) { foreach (var i in Registered) if (!sor.allItemsList.itemsList.Contains(i)) sor.allItemsList.itemsList.Add(i); }
     }
 
     public static class Levels
@@ -82,6 +86,24 @@ namespace LethalLevelLoader
     {
         public static List<ExtendedMod> ExtendedMods = new();
         public static void RegisterExtendedMod(ExtendedMod extendedMod) => ExtendedMods.Add(extendedMod);
+
+        /// <summary>Host-side, at game start: each registered level is validated, added to the game's levels with its
+        /// levelID and given its terminal noun with route, confirm and info nodes.</summary>
+        public static void AddToGame(StartOfRound sor, Terminal terminal)
+        {
+            var log = BepInEx.Logging.Logger.CreateLogSource("LethalLevelLoader");
+            foreach (var level in ExtendedMods.SelectMany(m => m.contents).OfType<ExtendedLevel>())
+            {
+                var (ok, why) = level.TryValidateContent();
+                if (!ok) { log.LogWarning("Skipping " + level.name + ": " + why); continue; }
+                if (sor.levels.Contains(level.SelectableLevel)) continue;
+                level.SelectableLevel.levelID = sor.levels.Length;
+                sor.levels = sor.levels.Append(level.SelectableLevel).ToArray();
+                Terminal.AddMoon(terminal.terminalNodes, level.SelectableLevel, level.TerminalNoun, level.RoutePrice,
+                    string.IsNullOrEmpty(level.OverrideInfoNodeDescription) ? level.SelectableLevel.LevelDescription : level.OverrideInfoNodeDescription);
+                log.LogInfo("Added " + level.SelectableLevel.PlanetName + " as level " + level.SelectableLevel.levelID + ", route noun '" + level.TerminalNoun + "'.");
+            }
+        }
     }
 }
 

@@ -293,7 +293,9 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static string temporaryCachePath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "LakeNoodleHost");
+        static string cache = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "LakeNoodleHost");
+        /// <summary>The engine makes this folder before anything asks for it.</summary>
+        public static string temporaryCachePath { get { System.IO.Directory.CreateDirectory(cache); return cache; } set => cache = value; }
     }
 
     /// <summary>
@@ -429,10 +431,10 @@ namespace UnityEngine
             o.destroyed = true;
         }
 
-        /// <summary>Host-side: drops every loaded scene, pending destroy, coroutine and DontDestroyOnLoad object, and resets the clock.</summary>
+        /// <summary>Host-side: drops every loaded scene, pending destroy and coroutine, and resets the clock; DontDestroyOnLoad objects stay.</summary>
         public static void Reset()
         {
-            foreach (var g in SceneManager.loaded.Append(SceneManager.dontDestroy).SelectMany(s => s.roots.ToList()).ToList()) DestroyNow(g);
+            foreach (var g in SceneManager.loaded.SelectMany(s => s.roots.ToList()).ToList()) DestroyNow(g);
             SceneManager.ResetScenes();
             pending.Clear(); coroutines.Clear(); Errors.Clear();
             Time.time = 0f; Time.frameCount = 0;
