@@ -603,6 +603,12 @@ public partial class NoisemakerProp
     }
 }
 
+public partial class InteractTrigger
+{
+    /// <summary>Host-side: a player presses interact on this trigger; an interactable one raises onInteract with that player.</summary>
+    public void Interact(PlayerControllerB player) { if (interactable) onInteract.Invoke(player); }
+}
+
 public partial class EnemyAICollisionDetect
 {
     /// <summary>A player's collider touching this trigger during a frame reaches the enemy's OnCollideWithPlayer.</summary>
