@@ -22,7 +22,7 @@ using System.Runtime.CompilerServices;
 public static class GameHost
 {
     public static BaseUnityPlugin Plugin { get; private set; }
-    static GameObject prefabs;
+    static GameObject prefabs, fire, main, vent, breaker;
     static readonly List<NavMeshDataInstance> levelNav = new();
 
     /// <summary>The mod loader's step: reads config from configDir and creates the plug-in, which runs its Awake. Once per process.</summary>
@@ -307,16 +307,19 @@ public static class GameHost
         vol.isGlobal = false; vol.sharedProfile = ScriptableObject.CreateInstance<UnityEngine.Rendering.VolumeProfile>(); vol.sharedProfile.name = "InteriorProfile";
         Child("MapObjectSpot", root.transform, new Vector3(18f, 0.5f, 3f), typeof(RandomMapObject));
 
-        var fire = Prefab("FireExitDoor", typeof(EntranceTeleport));
-        var ft = fire.GetComponent<EntranceTeleport>(); ft.entranceId = 1; ft.isEntranceToBuilding = false;
-        ft.entrancePoint = Child("EntrancePoint", fire.transform, new Vector3(0f, 0f, 1.5f)).transform;
-        var main = Prefab("EntranceDoor", typeof(EntranceTeleport));
-        var mt = main.GetComponent<EntranceTeleport>(); mt.entranceId = 0; mt.isEntranceToBuilding = false;
-        mt.entrancePoint = Child("EntrancePoint", main.transform, new Vector3(0f, 0f, 1.5f)).transform;
-        var vent = Prefab("VentEntrance", typeof(EnemyVent));
-        vent.GetComponent<EnemyVent>().floorNode = Child("floorNode", vent.transform, new Vector3(0f, -1f, 0.5f)).transform; Visual(vent);
-        var breaker = Prefab("BreakerBox", typeof(BreakerBox));
-        Visual(breaker); Child("SwitchTrigger", breaker.transform, new Vector3(0f, 1f, 0.2f), typeof(InteractTrigger));
+        if (!fire)
+        {
+            fire = Prefab("FireExitDoor", typeof(EntranceTeleport));
+            var ft = fire.GetComponent<EntranceTeleport>(); ft.entranceId = 1; ft.isEntranceToBuilding = false;
+            ft.entrancePoint = Child("EntrancePoint", fire.transform, new Vector3(0f, 0f, 1.5f)).transform;
+            main = Prefab("EntranceDoor", typeof(EntranceTeleport));
+            var mt = main.GetComponent<EntranceTeleport>(); mt.entranceId = 0; mt.isEntranceToBuilding = false;
+            mt.entrancePoint = Child("EntrancePoint", main.transform, new Vector3(0f, 0f, 1.5f)).transform;
+            vent = Prefab("VentEntrance", typeof(EnemyVent));
+            vent.GetComponent<EnemyVent>().floorNode = Child("floorNode", vent.transform, new Vector3(0f, -1f, 0.5f)).transform; Visual(vent);
+            breaker = Prefab("BreakerBox", typeof(BreakerBox));
+            Visual(breaker); Child("SwitchTrigger", breaker.transform, new Vector3(0f, 1f, 0.2f), typeof(InteractTrigger));
+        }
         var lung = RoundManager.Instance.apparatus != null ? RoundManager.Instance.apparatus.spawnPrefab : Prefab("LungApparatus", typeof(LungProp));
         var markers = new (string n, GameObject p, Vector3 at)[] { ("EntranceSpawn", main, new(0f, 0f, -5f)), ("FireExitSpawn", fire, new(24f, 0f, 5f)),
             ("VentSpawn", vent, new(12f, 0f, 5f)), ("BreakerSpawn", breaker, new(6f, 1f, -5f)), ("ApparatusSpawn", lung, new(24f, 0.5f, -3f)) };
