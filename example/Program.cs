@@ -23,13 +23,13 @@ if (words.Count == 0) words.AddRange(new[] { "lake", "confirm" });
 BepInEx.Logging.Logger.LineLogged += Console.WriteLine;
 GameHost.LoadPlugin(typeof(LakeNoodle.Plugin), configDir);
 var sor = GameHost.StartGame();
-foreach (var w in words) Console.WriteLine($"> {w}\n{GameHost.Type(w)}");
+foreach (var w in words) { Console.WriteLine($"> {w}"); Console.WriteLine(GameHost.Type(w)); }
 Console.WriteLine($"--- landing on {sor.currentLevel.PlanetName} (seed {seed})");
 GameHost.Land(seed);
 var player = sor.localPlayerController;
 GameHost.PlayDay(seconds, sor.elevatorTransform.position + new Vector3(18f, 0f, 18f));
 var rm = RoundManager.Instance;
-var enemies = rm.SpawnedEnemies.Where(e => e).Select(e => e.enemyType.enemyName).ToList();
+var enemies = rm.SpawnedEnemies.Where(e => e).GroupBy(e => e.enemyType.enemyName).Select(g => g.Count() + " " + g.Key).ToList();
 var scrap = rm.spawnedScrap.Where(g => g).Select(g => g.itemProperties.itemName).ToList();
 Console.WriteLine("--- the ship leaves");
 GameHost.Leave();

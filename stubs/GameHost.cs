@@ -87,6 +87,7 @@ public static class GameHost
         var sor = StartOfRound.Instance; var rm = RoundManager.Instance;
         sor.ShipHasLeft();
         sor.inShipPhase = true; sor.shipHasLanded = false;
+        Engine.Frame();
         rm.UnloadSceneObjectsEarly();
         Engine.Frame();
         if (sor.currentLevel != null) SceneManager.UnloadSceneAsync(sor.currentLevel.sceneName);
