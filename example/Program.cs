@@ -36,3 +36,4 @@ GameHost.Leave();
 GameHost.QuitToMenu();
 Console.WriteLine($"--- summary: level {sor.currentLevel.PlanetName}; enemies spawned: {(enemies.Count == 0 ? "none" : string.Join(", ", enemies))}; "
     + $"scrap spawned: {scrap.Count} ({string.Join(", ", scrap.GroupBy(n => n).Select(g => g.Count() + " " + g.Key))}); player health {player.health}{(player.isPlayerDead ? " (dead)" : "")}.");
+Console.WriteLine($"--- sounds played: {string.Join(", ", AudioSource.Played.GroupBy(s => s.clip.name).Select(g => g.Count() + " " + g.Key))}.");

@@ -167,10 +167,13 @@ public partial class EnemyAI : NetworkBehaviour
     public virtual void Update() => TickAI();
     public virtual void DoAIInterval() { }
     public virtual void OnDestroy() { }
-    public virtual void EnableEnemyMesh(bool enable, bool overrideDoNotSet = false, bool tamperWithMeshes = false) { }
+    public virtual void EnableEnemyMesh(bool enable, bool overrideDoNotSet = false, bool tamperWithMeshes = false)
+    {
+        foreach (var r in GetComponentsInChildren<Renderer>(true)) r.enabled = enable;
+    }
     public virtual void OnCollideWithPlayer(Collider other) { }
     public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1) { }
-    public virtual void KillEnemy(bool destroy = false) { isEnemyDead = true; }
+    public virtual void KillEnemy(bool destroy = false) { isEnemyDead = true; if (agent) agent.enabled = false; }
 
     public void KillEnemyOnOwnerClient(bool overrideDestroy = false) => KillEnemy(overrideDestroy);
     public void SwitchToBehaviourState(int stateIndex) { currentBehaviourStateIndex = stateIndex; }

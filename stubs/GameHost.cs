@@ -54,7 +54,8 @@ public static class GameHost
         return t.Submit(sentence);
     }
 
-    /// <summary>Lands on the current level with the given map seed: the level loads, the interior is generated, props and scrap spawn.</summary>
+    /// <summary>Lands on the current level with the given map seed: the level loads, the interior is generated, props and scrap spawn;
+    /// frames run until every player has generated the level.</summary>
     public static void Land(int seed)
     {
         var sor = StartOfRound.Instance;
@@ -62,7 +63,7 @@ public static class GameHost
         sor.inShipPhase = false;
         RoundManager.Instance.LoadNewLevel(seed, sor.currentLevel);
         sor.shipHasLanded = true;
-        Engine.Frame();
+        do Engine.Frame(); while (!RoundManager.Instance.dungeonFinishedGeneratingForAllPlayers);
     }
 
     /// <summary>Plays the day for the given in-game seconds, the player walking toward walkTo (if given) at 3 m/s.</summary>
@@ -365,6 +366,14 @@ public partial class RoundManager
             GenerateNewFloor();
             FinishGeneratingLevel();
         }
+        StartCoroutine(PlayersFinishGenerating());
+    }
+
+    /// <summary>The players generate the level on their own machines and report back (half a second); once all have, the host
+    /// marks it finished and refreshes the vents.</summary>
+    System.Collections.IEnumerator PlayersFinishGenerating()
+    {
+        yield return new WaitForSeconds(0.5f);
         dungeonFinishedGeneratingForAllPlayers = true;
         RefreshEnemyVents();
     }

@@ -19,7 +19,7 @@ public sealed class HostFixture
     {
         Directory.CreateDirectory(ConfigDir);
         // A volume outside 0..2 in the file, as a user might write it.
-        File.WriteAllText(Path.Combine(ConfigDir, MyPluginInfo.PLUGIN_GUID + ".cfg"), "[General]\nVolume = 3.5\n\n[Spawns]\nTestForceSpawn = false\n");
+        File.WriteAllText(Path.Combine(ConfigDir, MyPluginInfo.PLUGIN_GUID + ".cfg"), "[General]\nVolume = 3.5\n\n[Testing]\nTestForceSpawn = false\n");
         Application.temporaryCachePath = Path.Combine(ConfigDir, "cache");
         GameHost.LoadPlugin(typeof(Plugin), ConfigDir);
     }
