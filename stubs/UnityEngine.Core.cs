@@ -153,6 +153,7 @@ namespace UnityEngine
             Attach(transform);
             home = SceneManager.active;
             home.roots.Add(this);
+            Engine.gameObjects.Add(this);
         }
         /// <summary>Tags defined in the host's tag manager; setting any other throws, as in the engine.</summary>
         public static readonly HashSet<string> DefinedTags = new() { "Untagged", "Respawn", "Finish", "EditorOnly", "MainCamera", "Player", "GameController",
@@ -311,10 +312,11 @@ namespace UnityEngine
 
         internal static void Register(Object o) { lock (registry) registry.Add(new WeakReference<Object>(o)); }
 
+        internal static readonly List<GameObject> gameObjects = new();
         internal static IEnumerable<GameObject> AllGameObjects()
         {
-            IEnumerable<GameObject> Walk(GameObject g) => new[] { g }.Concat(g.transform.children.ToList().SelectMany(c => Walk(c.gameObject)));
-            return SceneManager.loaded.Append(SceneManager.dontDestroy).SelectMany(s => s.roots.ToList()).Where(g => g).SelectMany(Walk).ToList();
+            gameObjects.RemoveAll(g => g.destroyed);
+            return gameObjects.Where(g => { var h = g.transform.root.gameObject.home; return h == SceneManager.dontDestroy || SceneManager.loaded.Contains(h); }).ToList();
         }
 
         internal static IEnumerable<Object> Find(Type t, bool all)
@@ -431,13 +433,12 @@ namespace UnityEngine
             o.destroyed = true;
         }
 
-        /// <summary>Host-side: drops every loaded scene, pending destroy and coroutine, and resets the clock; DontDestroyOnLoad objects stay.</summary>
+        /// <summary>Host-side: drops every loaded scene, pending destroy and coroutine; DontDestroyOnLoad objects stay and the clock runs on.</summary>
         public static void Reset()
         {
             foreach (var g in SceneManager.loaded.SelectMany(s => s.roots.ToList()).ToList()) DestroyNow(g);
             SceneManager.ResetScenes();
             pending.Clear(); coroutines.Clear(); Errors.Clear();
-            Time.time = 0f; Time.frameCount = 0;
         }
 
         // ---------------------------------------------------------------- Instantiate

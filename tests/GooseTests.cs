@@ -11,12 +11,7 @@ namespace LakeNoodle.Tests;
 public class GooseTests : HostTest, IDisposable
 {
     readonly (bool, bool, float, int, int, int) saved = (GooseAI.TestForce, GooseAI.AllMoons, GooseAI.GaggleChance, GooseAI.GaggleMin, GooseAI.GaggleMax, GooseAI.Type.MaxCount);
-    public GooseTests(HostFixture f) : base(f)
-    {
-        // The per-player peck gate is a static keyed on Time.time, which every StartGame sets back to 0: clear it as a new
-        // process would.
-        ((Dictionary<ulong, float>)typeof(GooseAI).GetField("lastPeckAt", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
-    }
+    public GooseTests(HostFixture f) : base(f) { }
     public void Dispose() => (GooseAI.TestForce, GooseAI.AllMoons, GooseAI.GaggleChance, GooseAI.GaggleMin, GooseAI.GaggleMax, GooseAI.Type.MaxCount) = saved;
 
     static int Plays(string clip) => AudioSource.Played.Count(p => p.clip.name.StartsWith("LakeNoodle_" + clip));
@@ -149,13 +144,14 @@ public class GooseTests : HostTest, IDisposable
         Assert.Equal(88, p.health);
         GameHost.PlayDay(1f);                             // its own 1.1 s gate
         Assert.Equal(88, p.health);
-        GameHost.PlayDay(0.2f);
+        for (int i = 0; i < 6 && p.health == 88; i++) GameHost.PlayDay(0.05f);
         Assert.Equal(76, p.health);
+        float last = Time.time;
         var b = Spawn(at);
         b.HitEnemy(1, p, true, 1);
-        GameHost.PlayDay(0.75f);                          // the player's 0.9 s gate holds the second goose too
+        while (Time.time - last < 0.8f) GameHost.PlayDay(0.05f);   // the player's 0.9 s gate holds the second goose too
         Assert.Equal(76, p.health);
-        GameHost.PlayDay(0.25f);
+        GameHost.PlayDay(0.3f);
         Assert.Equal(64, p.health);
     }
 
