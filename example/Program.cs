@@ -27,10 +27,16 @@ foreach (var w in words) Console.WriteLine($"> {w}\n{GameHost.Type(w)}");
 Console.WriteLine($"--- landing on {sor.currentLevel.PlanetName} (seed {seed})");
 GameHost.Land(seed);
 var player = sor.localPlayerController;
+var moose = GameObject.Find("Moose"); float mooseYaw = moose ? moose.transform.eulerAngles.y : 0f;
 GameHost.PlayDay(seconds, sor.elevatorTransform.position + new Vector3(18f, 0f, 18f));
 var rm = RoundManager.Instance;
 var enemies = rm.SpawnedEnemies.Where(e => e).Select(e => e.enemyType.enemyName).ToList();
 var scrap = rm.spawnedScrap.Where(g => g).Select(g => g.itemProperties.itemName).ToList();
+var fog = UnityEngine.Object.FindObjectsOfType<UnityEngine.Rendering.Volume>().Where(v => v.sharedProfile).SelectMany(v => v.sharedProfile.components).OfType<UnityEngine.Rendering.HighDefinition.Fog>().FirstOrDefault();
+var lakeSounds = AudioSource.Played.Where(p => p.source.transform.parent?.name == "LakeNoodleAtmosphere").Select(p => p.clip.name).ToList();
+Console.WriteLine($"--- camp: moose statue {(moose ? $"[{string.Join(", ", moose.GetComponents<Component>().Select(c => c.GetType().Name))}] yaw {mooseYaw:F0} -> {moose.transform.eulerAngles.y:F0}" : "missing")}; "
+    + $"fog mean free path {(fog != null ? fog.meanFreePath.value.ToString("F0") + " m" : "none")} at day {TimeOfDay.Instance.normalizedTimeOfDay:F2}; "
+    + $"lake sounds: {(lakeSounds.Count == 0 ? "none" : string.Join(", ", lakeSounds.GroupBy(n => n).Select(g => g.Count() + " " + g.Key)))}.");
 Console.WriteLine("--- the ship leaves");
 GameHost.Leave();
 GameHost.QuitToMenu();

@@ -280,8 +280,8 @@ namespace LakeNoodle
         private static void Build(Scene scene)
         {
             float t0 = Time.realtimeSinceStartup;
-            sceneHandle = scene.handle;
             ClearNav();
+            sceneHandle = scene.handle;
             flats.Clear();
             // Camp base: the ship's elevator position. Everything camp is a child of Root.
             var SR = StartOfRound.Instance;

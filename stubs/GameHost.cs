@@ -81,6 +81,14 @@ public static class GameHost
         }
     }
 
+    /// <summary>The player turns to look toward a point (a level turn of the body; the camera turns with it).</summary>
+    public static void LookAt(Vector3 point)
+    {
+        var t = StartOfRound.Instance.localPlayerController.transform;
+        var d = Vector3.ProjectOnPlane(point - t.position, Vector3.up);
+        if (d.sqrMagnitude > 1e-6f) t.rotation = Quaternion.LookRotation(d);
+    }
+
     /// <summary>The ship leaves: ShipHasLeft, the early unload that despawns the enemies, then the level scene unloads.</summary>
     public static void Leave()
     {
