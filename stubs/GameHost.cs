@@ -37,6 +37,7 @@ public static class GameHost
     public static StartOfRound StartGame()
     {
         Engine.Reset();
+        NavMesh.RemoveAllNavMeshData(); levelNav.Clear();
         SceneManager.Content["SampleSceneRelay"] = _ => BuildShip();
         SceneManager.LoadScene("SampleSceneRelay", LoadSceneMode.Single);
         var sor = StartOfRound.Instance;
@@ -100,6 +101,8 @@ public static class GameHost
         rm.UnloadSceneObjectsEarly();
         Engine.Frame();
         if (sor.currentLevel != null) SceneManager.UnloadSceneAsync(sor.currentLevel.sceneName);
+        foreach (var n in levelNav) n.Remove();                 // the scene's own baked navmesh goes with it
+        levelNav.Clear();
         rm.dungeonFinishedGeneratingForAllPlayers = false;
         sor.gameStats.daysSpent++;
         Engine.Frame();
