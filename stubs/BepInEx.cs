@@ -26,8 +26,7 @@ namespace BepInEx
     public class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; } public DependencyFlags Flags { get; }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public static class Paths
@@ -38,14 +37,13 @@ namespace BepInEx
 
     public class BaseUnityPlugin : MonoBehaviour
     {
-        public BepInPlugin Info { get; }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
         protected BaseUnityPlugin()
         {
-            Info = GetType().GetCustomAttribute<BepInPlugin>() ?? throw new InvalidOperationException("missing BepInPlugin attribute on " + GetType());
-            Logger = BepInEx.Logging.Logger.CreateLogSource(Info.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, Info.GUID + ".cfg"), true);
+            var info = GetType().GetCustomAttribute<BepInPlugin>() ?? throw new InvalidOperationException("missing BepInPlugin attribute on " + GetType());
+            Logger = BepInEx.Logging.Logger.CreateLogSource(info.Name);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), true);
         }
     }
 }
@@ -95,10 +93,8 @@ namespace BepInEx.Configuration
 {
     public class ConfigEntry<T>
     {
-        public string Section { get; } public string Key { get; } public T DefaultValue { get; } public string Description { get; }
         public T Value { get; set; }
-        internal ConfigEntry(string section, string key, T def, string description, T value) { Section = section; Key = key; DefaultValue = def; Description = description; Value = value; }
-        internal string Serialized => Convert.ToString(Value, CultureInfo.InvariantCulture).ToLowerInvariant() is var s && typeof(T) == typeof(bool) ? s : Convert.ToString(Value, CultureInfo.InvariantCulture);
+        internal ConfigEntry(T value) { Value = value; }
     }
 
     /// <summary>A .cfg file: "[Section]" headers, "Key = value" lines, "#" comments.</summary>
@@ -129,7 +125,7 @@ namespace BepInEx.Configuration
             T value = defaultValue;
             if (read.TryGetValue((section, key), out var text))
                 try { value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); } catch { }
-            var e = new ConfigEntry<T>(section, key, defaultValue, description, value);
+            var e = new ConfigEntry<T>(value);
             bound[(section, key)] = (e, description, typeof(T) == typeof(bool) ? "Boolean" : typeof(T) == typeof(int) ? "Int32" : typeof(T) == typeof(float) ? "Single" : typeof(T).Name,
                 Text(defaultValue), () => Text(e.Value));
             Save();

@@ -24,7 +24,6 @@ namespace Unity.Netcode
             }
         }
         public bool IsServer => true;
-        public bool IsHost => true;
     }
 
     public class NetworkObject : MonoBehaviour
@@ -42,7 +41,6 @@ namespace Unity.Netcode
     public class NetworkBehaviour : MonoBehaviour
     {
         public bool IsServer => NetworkManager.Singleton.IsServer;
-        public bool IsHost => NetworkManager.Singleton.IsHost;
         public bool IsOwner => true;
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
     }

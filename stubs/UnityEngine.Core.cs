@@ -122,7 +122,6 @@ namespace UnityEngine
         internal Func<bool> check;
         bool doneFlag;
         public bool isDone { get => doneFlag || (check != null && check()); internal set => doneFlag = value; }
-        public float progress => isDone ? 1f : 0f;
     }
 
     public class MonoBehaviour : Behaviour
@@ -134,7 +133,6 @@ namespace UnityEngine
             if (!c.done) Engine.coroutines.Add(c);
             return c;
         }
-        public void StopAllCoroutines() { foreach (var c in Engine.coroutines.Where(c => c.owner == this)) c.done = true; }
     }
 
     public sealed class GameObject : Object
@@ -240,11 +238,8 @@ namespace UnityEngine
             set => localRotation = parentT == null ? value : Inverse(parentT.rotation) * value;
         }
         public Vector3 lossyScale => parentT == null ? localScale : Vector3.Scale(parentT.lossyScale, localScale);
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -257,12 +252,9 @@ namespace UnityEngine
             var v = Inverse(localRotation) * (inParent - localPosition);
             return new Vector3(Div(v.x, localScale.x), Div(v.y, localScale.y), Div(v.z, localScale.z));
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Inverse(rotation) * d;
         static float Div(float a, float b) => b == 0f ? 0f : a / b;
         internal static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentT) if (t == p) return true; return false; }
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == parentT) return;
@@ -280,7 +272,6 @@ namespace UnityEngine
             if (!wasActive && gameObject.activeInHierarchy) Engine.Awaken(gameObject);
         }
         static Scene.Data SceneOf(Transform t) => t.gameObject.home ?? SceneManager.active;
-        public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
     }
 
     public static class Time
@@ -349,10 +340,8 @@ namespace UnityEngine
                 }
             if (m == null) return;
             try { m.Invoke(target, null); }
-            catch (TargetInvocationException e) { Errors.Add(e.InnerException); Console.Error.WriteLine("[engine] " + message + " on " + target + ": " + e.InnerException); }
+            catch (TargetInvocationException e) { Console.Error.WriteLine("[engine] " + message + " on " + target + ": " + e.InnerException); }
         }
-        /// <summary>Exceptions thrown by engine messages, as the console would show them.</summary>
-        public static readonly List<Exception> Errors = new();
 
         internal static void Wake(Component c)
         {
@@ -397,7 +386,7 @@ namespace UnityEngine
                 var it = c.stack.Peek();
                 bool more;
                 try { more = it.MoveNext(); }
-                catch (Exception e) { Errors.Add(e); Console.Error.WriteLine("[engine] coroutine: " + e); c.done = true; return; }
+                catch (Exception e) { Console.Error.WriteLine("[engine] coroutine: " + e); c.done = true; return; }
                 if (!more) { c.stack.Pop(); continue; }
                 switch (it.Current)
                 {
@@ -438,7 +427,7 @@ namespace UnityEngine
         {
             foreach (var g in SceneManager.loaded.SelectMany(s => s.roots.ToList()).ToList()) DestroyNow(g);
             SceneManager.ResetScenes();
-            pending.Clear(); coroutines.Clear(); Errors.Clear();
+            pending.Clear(); coroutines.Clear();
         }
 
         // ---------------------------------------------------------------- Instantiate
@@ -568,7 +557,6 @@ namespace UnityEngine
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
     [Serializable]
@@ -576,7 +564,6 @@ namespace UnityEngine.Events
     {
         [NonSerialized] readonly List<UnityAction<T0>> calls = new();
         public void AddListener(UnityAction<T0> call) => calls.Add(call);
-        public void RemoveAllListeners() => calls.Clear();
         public void Invoke(T0 arg0) { foreach (var c in calls.ToList()) c(arg0); }
     }
 }
@@ -593,7 +580,6 @@ namespace UnityEngine.SceneManagement
         internal Scene(Data d) { data = d; }
         public int handle => data?.handle ?? 0;
         public string name => data?.name;
-        public bool isLoaded => data != null && SceneManager.loaded.Contains(data);
         public GameObject[] GetRootGameObjects() => data == null ? new GameObject[0] : data.roots.Where(g => g).ToArray();
     }
 
@@ -615,7 +601,6 @@ namespace UnityEngine.SceneManagement
         /// <summary>Host-side: the content each named scene holds, built when the scene loads.</summary>
         public static readonly Dictionary<string, Action<Scene>> Content = new();
         public static Scene GetActiveScene() => new Scene(active);
-        public static Scene GetSceneByName(string name) => new Scene(loaded.FirstOrDefault(s => s.name == name));
         public static void MoveGameObjectToScene(GameObject go, Scene scene) { if (go.transform.parent == null && scene.data != null) go.MoveToScene(scene.data); }
 
         /// <summary>Host-side: loads a named scene, builds its content and raises sceneLoaded.</summary>

@@ -91,7 +91,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public Material[] sharedMaterials { get; set; } = new Material[0];
-        public Material sharedMaterial { get => sharedMaterials.FirstOrDefault(); set => sharedMaterials = new[] { value }; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         /// <summary>World-space box around the mesh of the MeshFilter beside it.</summary>
@@ -149,7 +148,6 @@ namespace UnityEngine
         public void SetFloat(string name, float value) { if (HasProperty(name)) props[name] = value; }
         public Color GetColor(string name) => props.TryGetValue(name, out var v) && v is Color c ? c : default;
         public void SetColor(string name, Color value) { if (HasProperty(name)) props[name] = value; }
-        public Texture GetTexture(string name) => props.TryGetValue(name, out var v) ? v as Texture : null;
         public void SetTexture(string name, Texture value) { if (HasProperty(name)) props[name] = value; }
     }
 
@@ -167,7 +165,6 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) { Resize(width, height); }
         internal void Resize(int w, int h) { width = w; height = h; pixels = new Color32[w * h]; }
         public void SetPixels32(Color32[] colors) { if (colors.Length != pixels.Length) throw new ArgumentException("Array size must match the texture size."); pixels = colors.ToArray(); }
-        public Color32[] GetPixels32() => pixels.ToArray();
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         static Texture2D white;
         public static Texture2D whiteTexture
@@ -487,7 +484,7 @@ namespace UnityEngine.AI
 
     public class NavMeshData : Object
     {
-        internal readonly int agentTypeID; internal Bounds area; internal bool built; internal int sourceCount;
+        internal readonly int agentTypeID; internal Bounds area; internal bool built;
         public NavMeshData(int agentTypeID) { this.agentTypeID = agentTypeID; }
     }
     public struct NavMeshDataInstance
@@ -541,7 +538,7 @@ namespace UnityEngine.AI
                 check = () =>
                 {
                     if (Time.frameCount <= frame) return false;
-                    if (!data.built) { data.area = localBounds; data.sourceCount = sources.Count; data.built = true; }
+                    if (!data.built) { data.area = localBounds; data.built = true; }
                     return true;
                 }
             };
@@ -558,7 +555,6 @@ namespace UnityEngine.AI
         public float speed { get; set; } = 3.5f;
         public float stoppingDistance { get; set; }
         public bool pathPending => false;
-        public bool hasPath => hasTarget;
         public bool isOnNavMesh => enabled && NavMesh.On(transform.position);
         public Vector3 destination { get => hasTarget ? target : transform.position; set => SetDestination(value); }
         public float remainingDistance => hasTarget ? Vector3.Distance(transform.position, target) : 0f;
@@ -567,7 +563,6 @@ namespace UnityEngine.AI
             if (!isOnNavMesh) return false;
             this.target = target; hasTarget = true; return true;
         }
-        public bool Warp(Vector3 p) { transform.position = p; hasTarget = false; return NavMesh.On(p); }
         void Update()
         {
             if (!hasTarget) return;
