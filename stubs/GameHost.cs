@@ -38,6 +38,7 @@ public static class GameHost
     {
         Engine.Reset();
         NavMesh.RemoveAllNavMeshData(); levelNav.Clear();
+        if (prefabs) Object.DestroyImmediate(prefabs);           // the last game's content goes; this game builds its own
         SceneManager.Content["SampleSceneRelay"] = _ => BuildShip();
         SceneManager.LoadScene("SampleSceneRelay", LoadSceneMode.Single);
         var sor = StartOfRound.Instance;
