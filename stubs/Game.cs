@@ -45,8 +45,6 @@ public partial class RoundManager : NetworkBehaviour
     public RuntimeDungeon dungeonGenerator;
     public bool dungeonFinishedGeneratingForAllPlayers;
     public float currentDaytimeEnemyPower, currentOutsideEnemyPower;
-
-
 }
 
 public partial class GameNetworkManager : MonoBehaviour

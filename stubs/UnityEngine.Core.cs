@@ -211,7 +211,7 @@ namespace UnityEngine
             if (!DefinedTags.Contains(tag)) throw new UnityException("Tag: " + tag + " is not defined.");
             return Engine.AllGameObjects().Where(g => g.activeInHierarchy && g.tagName == tag).ToArray();
         }
-        /// <summary>Host-side: the first object with this name in the loaded scenes (active or not).</summary>
+        /// <summary>The first active object with this name in the loaded scenes.</summary>
         public static GameObject Find(string name) => Engine.AllGameObjects().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
     }
 

@@ -568,7 +568,7 @@ namespace UnityEngine.AI
             if (!hasTarget) return;
             var d = target - transform.position;
             float left = d.magnitude;
-            if (left <= Math.Max(stoppingDistance, 1e-3f)) { hasTarget = left > 1e-3f && stoppingDistance > 0 ? hasTarget : false; return; }
+            if (left <= Math.Max(stoppingDistance, 1e-3f)) { hasTarget = left > 1e-3f && stoppingDistance > 0f; return; }
             float step = Math.Min(speed * Time.deltaTime, left - stoppingDistance);
             var next = transform.position + d / left * step;
             if (!NavMesh.On(next)) { hasTarget = false; return; }
