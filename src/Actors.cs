@@ -186,12 +186,12 @@ namespace LakeNoodle
                 loonT = Mathf.Lerp(40f, 18f, day) + Random.Range(0f, 25f);
                 // Within ±40 m on x and ±30 m on z of the lake centre, 1 m up.
                 Vector3 pos = lake + new Vector3(Random.Range(-40f, 40f), 1f, Random.Range(-30f, 30f));
-                AudioSource s = Src(pos, 260f, 0.8f);
                 // The integer Random.Range excludes its upper bound, so this picks index 0, 1 or
                 // 2.
                 AudioClip c = LNAudio.Get(new string[] { "loon_wail0", "loon_wail1", "loon_tremolo" }[Random.Range(0, 3)]);
                 if (c != null)
                 {
+                    AudioSource s = Src(pos, 260f, 0.8f);
                     s.pitch = Random.Range(0.92f, 1.06f);
                     s.PlayOneShot(c);
                     Destroy(s.gameObject, c.length + 1.0f); // never leave a pool of silent AudioSources behind

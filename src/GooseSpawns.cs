@@ -246,11 +246,11 @@ namespace LakeNoodle
                 {
                     return;
                 }
-                lastKey = text;
                 // Searches up to 15 units around a point offset 18 units on both x and z from the
                 // ship, across all NavMesh areas.
                 if (NavMesh.SamplePosition(StartOfRound.Instance.elevatorTransform.position + new Vector3(18f, 0f, 18f), out var hit, 15f, -1))
                 {
+                    lastKey = text;
                     __instance.SpawnEnemyGameObject(hit.position, 0f, -1, GooseAI.Type);
                     Plugin.Log.LogInfo((object)("[LakeNoodle] TEST goose spawned at " + hit.position.ToString()));
                 }

@@ -75,7 +75,6 @@ internal static class LakeScrap
         try { go.tag = "PhysicsProp"; } catch { }
 
         var item = ScriptableObject.CreateInstance<Item>();
-        d.item = item;
         item.name = "LakeNoodle_" + d.id;
         item.itemName = d.name;
         item.spawnPrefab = go;
@@ -202,8 +201,10 @@ internal static class LakeScrap
         grabbable.grabbableToEnemies = true;
         grabbable.isInFactory = true;
         grabbable.mainObjectRenderer = go.GetComponentInChildren<MeshRenderer>(true);
-        // Only reached when every earlier step succeeded, so a failed item is never registered.
+        // Only reached when every earlier step succeeded, so a failed item is never registered
+        // and its d.item stays null.
         Items.RegisterItem(item);
+        d.item = item;
     }
 
     // borrow animations, offsets and icons from the vanilla shovel / clown horn

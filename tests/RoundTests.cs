@@ -268,6 +268,15 @@ public class RoundTests : HostTest
     }
 
     [Fact]
+    public void ScrapWhoseBuildFailsKeepsNoItem()
+    {
+        var broken = new LakeScrap.Def { id = "Broken", name = "Broken", model = "NoSuchModel", kind = "plain" };
+        var build = typeof(LakeScrap).GetMethod("Build", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        Assert.ThrowsAny<Exception>(() => build.Invoke(null, new object[] { broken }));
+        Assert.Null(broken.item);                                           // so Inject never adds it
+    }
+
+    [Fact]
     public void ScrapInjectAddsNothingOnALevelThatDoesNotSpawnScrap()
     {
         RouteToLake();
