@@ -78,34 +78,34 @@ namespace LakeNoodle
                 {
                     return;
                 }
-                List<SpawnableEnemyWithRarity> list = newLevel.OutsideEnemies ?? (newLevel.OutsideEnemies = new List<SpawnableEnemyWithRarity>());
+                List<SpawnableEnemyWithRarity> outside = newLevel.OutsideEnemies ?? (newLevel.OutsideEnemies = new List<SpawnableEnemyWithRarity>());
                 // Existing goose entries are removed first, so repeated landings on the same level
                 // never stack duplicate entries.
-                list.RemoveAll((SpawnableEnemyWithRarity x) => x != null && x.enemyType == GooseAI.Type);
-                bool flag = LakeLevel.Is(newLevel);
-                // With Rarity 30 on the lake level and spawning enabled, num is 30. On any other
-                // level with AllMoons off, num is 0, so the goose is only removed.
-                int num = ((newLevel.spawnEnemiesAndScrap && (flag || GooseAI.AllMoons)) ? GooseAI.Rarity : 0);
-                if (num > 0)
+                outside.RemoveAll(x => x != null && x.enemyType == GooseAI.Type);
+                bool isLake = LakeLevel.Is(newLevel);
+                // With Rarity 30 on the lake level and spawning enabled, rarity is 30. On any other
+                // level with AllMoons off, rarity is 0, so the goose is only removed.
+                int rarity = newLevel.spawnEnemiesAndScrap && (isLake || GooseAI.AllMoons) ? GooseAI.Rarity : 0;
+                if (rarity > 0)
                 {
-                    list.Add(new SpawnableEnemyWithRarity(GooseAI.Type, num));
+                    outside.Add(new SpawnableEnemyWithRarity(GooseAI.Type, rarity));
                 }
-                List<SpawnableEnemyWithRarity> list2 = newLevel.DaytimeEnemies ?? (newLevel.DaytimeEnemies = new List<SpawnableEnemyWithRarity>());
-                list2.RemoveAll((SpawnableEnemyWithRarity x) => x != null && x.enemyType == GooseAI.Type);
+                List<SpawnableEnemyWithRarity> daytime = newLevel.DaytimeEnemies ?? (newLevel.DaytimeEnemies = new List<SpawnableEnemyWithRarity>());
+                daytime.RemoveAll(x => x != null && x.enemyType == GooseAI.Type);
                 // The daytime list gets the goose only on the lake level with AllDay on, using the
                 // same weight as the outside list.
-                if (flag && GooseAI.AllDay && num > 0)
+                if (isLake && GooseAI.AllDay && rarity > 0)
                 {
-                    list2.Add(new SpawnableEnemyWithRarity(GooseAI.Type, num));
+                    daytime.Add(new SpawnableEnemyWithRarity(GooseAI.Type, rarity));
                 }
                 // These flags are reset on every landing, so the type always counts as an outside
                 // enemy no matter which list spawned it.
                 GooseAI.Type.isDaytimeEnemy = false;
                 GooseAI.Type.isOutsideEnemy = true;
             }
-            catch (Exception arg)
+            catch (Exception e)
             {
-                Plugin.Log.LogError((object)("[LakeNoodle] goose inject: " + arg));
+                Plugin.Log.LogError("[LakeNoodle] goose inject: " + e);
             }
         }
 
@@ -119,10 +119,10 @@ namespace LakeNoodle
             {
                 if (nor.TryGet(out var networkObject) && networkObject != null)
                 {
-                    GooseAI component = networkObject.GetComponent<GooseAI>();
-                    if (component != null)
+                    GooseAI goose = networkObject.GetComponent<GooseAI>();
+                    if (goose != null)
                     {
-                        component.powerPool = pool;
+                        goose.powerPool = pool;
                     }
                 }
             }
@@ -189,28 +189,28 @@ namespace LakeNoodle
         {
             try
             {
-                if (!(GooseAI.Type == null) && enemyNetworkObject.TryGet(out var networkObject) && !(networkObject == null))
+                if (GooseAI.Type != null && enemyNetworkObject.TryGet(out var networkObject) && networkObject != null)
                 {
-                    GooseAI component = networkObject.GetComponent<GooseAI>();
-                    if (!(component == null) && __instance.SpawnedEnemies.Contains(component))
+                    GooseAI goose = networkObject.GetComponent<GooseAI>();
+                    if (goose != null && __instance.SpawnedEnemies.Contains(goose))
                     {
-                        float num = component.enemyType.PowerLevel;
+                        float power = goose.enemyType.PowerLevel;
                         // For pool 2, power leaves the daytime total (floored at 0) and is added
                         // to outside. For example, PowerLevel 1 with daytime power 0.5 becomes 0,
                         // and outside power rises by 1. Pool 0 only adds to outside. Pool 1
                         // changes nothing.
-                        if (component.powerPool == 2)
+                        if (goose.powerPool == 2)
                         {
-                            __instance.currentDaytimeEnemyPower = Mathf.Max(0f, __instance.currentDaytimeEnemyPower - num);
-                            __instance.currentOutsideEnemyPower += num;
+                            __instance.currentDaytimeEnemyPower = Mathf.Max(0f, __instance.currentDaytimeEnemyPower - power);
+                            __instance.currentOutsideEnemyPower += power;
                         }
-                        else if (component.powerPool == 0)
+                        else if (goose.powerPool == 0)
                         {
-                            __instance.currentOutsideEnemyPower += num;
+                            __instance.currentOutsideEnemyPower += power;
                         }
                         // Dropping the despawned goose keeps the set from holding removed
                         // instances.
-                        daytimeSpawned.Remove(component);
+                        daytimeSpawned.Remove(goose);
                     }
                 }
             }
@@ -229,9 +229,9 @@ namespace LakeNoodle
                 // test spawn below.
                 Morning(__instance);
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                Plugin.Log.LogWarning((object)("[LakeNoodle] goose morning: " + ex3.Message));
+                Plugin.Log.LogWarning("[LakeNoodle] goose morning: " + ex.Message);
             }
             try
             {
@@ -241,27 +241,27 @@ namespace LakeNoodle
                 }
                 // The seed string is the per-landing key; a matching lastKey means the test goose
                 // for this map already exists.
-                string text = StartOfRound.Instance.randomMapSeed.ToString();
-                if (text == lastKey)
+                string seed = StartOfRound.Instance.randomMapSeed.ToString();
+                if (seed == lastKey)
                 {
                     return;
                 }
                 // Searches up to 15 units around a point offset 18 units on both x and z from the
                 // ship, across all NavMesh areas.
-                if (NavMesh.SamplePosition(StartOfRound.Instance.elevatorTransform.position + new Vector3(18f, 0f, 18f), out var hit, 15f, -1))
+                if (NavMesh.SamplePosition(StartOfRound.Instance.elevatorTransform.position + new Vector3(18f, 0f, 18f), out var hit, 15f, NavMesh.AllAreas))
                 {
-                    lastKey = text;
+                    lastKey = seed;
                     __instance.SpawnEnemyGameObject(hit.position, 0f, -1, GooseAI.Type);
-                    Plugin.Log.LogInfo((object)("[LakeNoodle] TEST goose spawned at " + hit.position.ToString()));
+                    Plugin.Log.LogInfo("[LakeNoodle] TEST goose spawned at " + hit.position);
                 }
                 else
                 {
-                    Plugin.Log.LogWarning((object)"[LakeNoodle] TEST goose: no navmesh near the ship yet.");
+                    Plugin.Log.LogWarning("[LakeNoodle] TEST goose: no navmesh near the ship yet.");
                 }
             }
-            catch (Exception arg)
+            catch (Exception e)
             {
-                Plugin.Log.LogError((object)("[LakeNoodle] goose test spawn: " + arg));
+                Plugin.Log.LogError("[LakeNoodle] goose test spawn: " + e);
             }
         }
 
@@ -275,11 +275,11 @@ namespace LakeNoodle
                 {
                     return;
                 }
-                StartOfRound instance = StartOfRound.Instance;
-                string text = instance.randomMapSeed.ToString() + ":" + instance.gameStats.daysSpent;
-                if (!(text == morningKey))
+                StartOfRound sor = StartOfRound.Instance;
+                string key = sor.randomMapSeed + ":" + sor.gameStats.daysSpent;
+                if (key != morningKey)
                 {
-                    morningKey = text;
+                    morningKey = key;
                     // The coroutine runs on the RoundManager, so its lifetime is tied to that
                     // object.
                     rm.StartCoroutine(MorningRoutine(rm));
@@ -287,7 +287,7 @@ namespace LakeNoodle
             }
             catch (Exception ex)
             {
-                Plugin.Log.LogWarning((object)("[LakeNoodle] goose morning: " + ex.Message));
+                Plugin.Log.LogWarning("[LakeNoodle] goose morning: " + ex.Message);
             }
         }
 
@@ -302,9 +302,9 @@ namespace LakeNoodle
             }
             // The spawn chance is Rarity/100 clamped to [0,1]. Rarity 30 gives a 30% chance, and
             // any value of 100 or more always spawns.
-            if (UnityEngine.Random.value > Mathf.Clamp01((float)GooseAI.Rarity / 100f))
+            if (UnityEngine.Random.value > Mathf.Clamp01(GooseAI.Rarity / 100f))
             {
-                Plugin.Log.LogInfo((object)"[LakeNoodle] morning geese: none this landing.");
+                Plugin.Log.LogInfo("[LakeNoodle] morning geese: none this landing.");
                 yield break;
             }
             // Refreshes outsideAINodes before reading them.
@@ -317,14 +317,14 @@ namespace LakeNoodle
             Vector3 ship = StartOfRound.Instance.elevatorTransform.position;
             // Nodes more than 25 units from the ship are preferred. If none qualify, any non-null
             // node is used.
-            List<GameObject> nodes2 = nodes.Where((GameObject n) => n != null && Vector3.Distance(n.transform.position, ship) > 25f).ToList();
-            if (nodes2.Count == 0)
+            List<GameObject> candidates = nodes.Where(n => n != null && Vector3.Distance(n.transform.position, ship) > 25f).ToList();
+            if (candidates.Count == 0)
             {
-                nodes2 = nodes.Where((GameObject n) => n != null).ToList();
+                candidates = nodes.Where(n => n != null).ToList();
             }
             // The chosen node is snapped to the NavMesh within 6 units; if nothing is found, no
             // goose spawns.
-            if (NavMesh.SamplePosition(nodes2[UnityEngine.Random.Range(0, nodes2.Count)].transform.position, out var hit, 6f, -1))
+            if (NavMesh.SamplePosition(candidates[UnityEngine.Random.Range(0, candidates.Count)].transform.position, out var hit, 6f, NavMesh.AllAreas))
             {
                 NetworkObjectReference nor = rm.SpawnEnemyGameObject(hit.position, 0f, -1, GooseAI.Type);
                 // The spawn count and daytime power are added here directly. Tagging pool 2 lets
@@ -333,7 +333,7 @@ namespace LakeNoodle
                 GooseAI.Type.numberSpawned++;
                 rm.currentDaytimeEnemyPower += GooseAI.Type.PowerLevel;
                 Tag(nor, 2);
-                Plugin.Log.LogInfo((object)("[LakeNoodle] morning geese: a Canada Goose arrived at " + hit.position.ToString()));
+                Plugin.Log.LogInfo("[LakeNoodle] morning geese: a Canada Goose arrived at " + hit.position);
             }
         }
     }
