@@ -72,7 +72,7 @@ internal static class CabinBuilder
     /// surface goes into floors. Build turns them into the CabinLogs and CabinFloors objects once
     /// all rooms are done.
     /// </summary>
-    static MB walls, floors;
+    static MeshBuilder walls, floors;
     /// <summary>
     /// Collider boxes recorded as centre relative to O, size and layer number. They become
     /// BoxColliders only at the end of Build, so callers must pass W(...) - O or raw room
@@ -105,16 +105,16 @@ internal static class CabinBuilder
 
     /// <summary>
     /// Orders a cell pair so that (a,b) and (b,a) give the same key. Every passage set depends on
-    /// this. Example: ct((1,0),(0,0)) gives ((0,0),(1,0)). It also puts the west or south cell
+    /// this. Example: CellPair((1,0),(0,0)) gives ((0,0),(1,0)). It also puts the west or south cell
     /// first, which the doorway gap code relies on.
     /// </summary>
-    internal static (Vector2Int, Vector2Int) ct(Vector2Int a, Vector2Int b) => (a.x < b.x || (a.x == b.x && a.y < b.y)) ? (a, b) : (b, a);
+    internal static (Vector2Int, Vector2Int) CellPair(Vector2Int a, Vector2Int b) => (a.x < b.x || (a.x == b.x && a.y < b.y)) ? (a, b) : (b, a);
 
     /// <summary>
     /// Maps a side letter to the neighbouring cell offset. Any letter other than N, S or E falls
     /// through to west.
     /// </summary>
-    internal static Vector2Int cu(char sd) => sd switch
+    internal static Vector2Int SideOffset(char sd) => sd switch
     {
         'N' => new(0, 1), 'S' => new(0, -1), 'E' => new(1, 0), _ => new(-1, 0),
     };
@@ -162,13 +162,13 @@ internal static class CabinBuilder
     /// </summary>
     internal static void Build(GameObject host, int seed)
     {
-        float H0(Transform us)
+        float H0(Transform marker)
         {   // height of the ground under a marker, capped at 2.6 m
             // Casts 8 m down from 0.2 m above the marker, against layers 0, 8 and 11, ignoring
             // triggers. Taking the hit distance minus the 0.2 m start gives how high the marker
             // stood above the surface below it. Example: a hit at 1.6 m gives 1.4 m. A miss gives
             // 0, and results are clamped to 0–2.6 m.
-            return Physics.Raycast(us.position + Vector3.up * .2f, Vector3.down, out var h, 8f, 1 << 0 | 1 << 8 | 1 << 11, QueryTriggerInteraction.Ignore) ? Mathf.Clamp(h.distance - .2f, 0, 2.6f) : 0;
+            return Physics.Raycast(marker.position + Vector3.up * .2f, Vector3.down, out var h, 8f, 1 << 0 | 1 << 8 | 1 << 11, QueryTriggerInteraction.Ignore) ? Mathf.Clamp(h.distance - .2f, 0, 2.6f) : 0;
         }
         // The seed is XORed with a fixed constant before seeding, so the cabin's random stream
         // differs from other users of the same seed value.
@@ -181,8 +181,8 @@ internal static class CabinBuilder
         O = host.transform.position;
         cols.Clear();
         Doors.Clear();
-        walls = new MB();
-        floors = new MB();
+        walls = new MeshBuilder();
+        floors = new MeshBuilder();
 
         // The cabin root is parented without keeping world pose and then placed at O explicitly,
         // so root-local and O-relative coordinates coincide.
@@ -213,36 +213,36 @@ internal static class CabinBuilder
         // Only active spawn markers are classified, by what their prefab contains. The checks run
         // in order: exit teleports first, then vents, the first breaker only, and the first
         // apparatus only. Anything else is only counted and is hidden with the shell.
-        foreach (var tf in srcRoot.GetComponentsInChildren<SpawnSyncedObject>(false))
+        foreach (var spawner in srcRoot.GetComponentsInChildren<SpawnSyncedObject>(false))
         {
-            var prefab = tf.spawnPrefab;
-            if (!(bool)prefab) continue;
+            var prefab = spawner.spawnPrefab;
+            if (!prefab) continue;
             var et = prefab.GetComponentInChildren<EntranceTeleport>(true);
             // Teleports that are not the building entrance are kept with their entranceId, which
             // later selects a door in Doors.
             if (et && !et.isEntranceToBuilding)
             {
-                ets.Add((tf.transform, et.entranceId));
+                ets.Add((spawner.transform, et.entranceId));
             }
             else if (prefab.GetComponentInChildren<EnemyVent>(true))
             {
                 // The height above the old floor is measured now, before the move, and reapplied
                 // over the new floor so the prefab keeps its original mounting height.
-                marked[tf.transform] = H0(tf.transform);
-                markObj[tf.transform] = prefab;
-                vents.Add(tf.transform);
+                marked[spawner.transform] = H0(spawner.transform);
+                markObj[spawner.transform] = prefab;
+                vents.Add(spawner.transform);
             }
             else if (!breaker && prefab.GetComponentInChildren<BreakerBox>(true))
             {
-                marked[tf.transform] = H0(tf.transform);
-                markObj[tf.transform] = prefab;
-                breaker = tf.transform;
+                marked[spawner.transform] = H0(spawner.transform);
+                markObj[spawner.transform] = prefab;
+                breaker = spawner.transform;
             }
             else if (!lung && prefab.GetComponentInChildren<LungProp>(true))
             {
-                marked[tf.transform] = H0(tf.transform);
+                marked[spawner.transform] = H0(spawner.transform);
                 // The apparatus gets no markObj entry because Facing is never called for it.
-                lung = tf.transform;
+                lung = spawner.transform;
             }
             else extra++;
         }
@@ -256,8 +256,8 @@ internal static class CabinBuilder
         var build = new List<Transform>();                  // markers that survive the hide below
         build.AddRange(ets.Select(m => m.tf));
         build.AddRange(vents);
-        if ((bool)breaker) build.Add(breaker);
-        if ((bool)lung) build.Add(lung);
+        if (breaker) build.Add(breaker);
+        if (lung) build.Add(lung);
         build.AddRange(scraps.Select(s => s.transform));
         build.AddRange(mapObjs.Select(s => s.transform));
         build.AddRange(nodes);
@@ -370,9 +370,9 @@ internal static class CabinBuilder
         var links = new HashSet<(Vector2Int, Vector2Int)>();
         var passages = new List<(Vector2Int a, Vector2Int b)>();
         void Link(Vector2Int a, Vector2Int b)
-        { var k = ct(a, b); if (links.Add(k)) passages.Add(k); }
+        { var k = CellPair(a, b); if (links.Add(k)) passages.Add(k); }
         // no link from the Great Room's north-east cell eastwards, where its stair runs
-        bool diag(Vector2Int a, Vector2Int b) => (byCell.TryGetValue(a, out var p) && p.great && a == new Vector2Int(1, 1) && b.x == 2) || (byCell.TryGetValue(b, out var q) && q.great && b == new Vector2Int(1, 1) && a.x == 2);
+        bool AtGreatStair(Vector2Int a, Vector2Int b) => (byCell.TryGetValue(a, out var p) && p.great && a == new Vector2Int(1, 1) && b.x == 2) || (byCell.TryGetValue(b, out var q) && q.great && b == new Vector2Int(1, 1) && a.x == 2);
         var dirs = new Vector2Int[] { new(1, 0), new(-1, 0), new(0, 1), new(0, -1) };
         // Fifteen rooms besides the Great Room, with a 4000-try cap so a crowded grid cannot loop
         // forever.
@@ -389,7 +389,7 @@ internal static class CabinBuilder
             var c = fc + dirs[rnd.Next(4)];
             // Rejects occupied or blocked cells, anything outside x -3..4 and y -2..5, and an
             // eastward step from the Great Room's north-east cell, where its own stair runs.
-            if (byCell.ContainsKey(c) || blocked.Contains(c) || c.x < -3 || c.x > 4 || c.y < -2 || c.y > 5 || diag(fc, c)) continue;
+            if (byCell.ContainsKey(c) || blocked.Contains(c) || c.x < -3 || c.x > 4 || c.y < -2 || c.y > 5 || AtGreatStair(fc, c)) continue;
             // A single-cell room, 12 m square around its cell point, with 4.2 m walls.
             var r = new Room { id = rooms.Count, x0 = c.x * P - 6, x1 = c.x * P + 6, z0 = c.y * P - 6, z1 = c.y * P + 6, h = 4.2f };
             r.cells.Add(c);
@@ -419,7 +419,7 @@ internal static class CabinBuilder
         // Non-great rooms ordered nearest first, with ties broken by creation order. This order
         // decides room types, and its last entry becomes the cellar.
         var rest = rooms.Where(r => !r.great).OrderBy(r => r.depth).ThenBy(r => r.id).ToList();
-        var fin = new[]
+        var roomTypes = new[]
         {
             "Dining", "Lounge", "Kitchen", "Bunkhouse", "Hall",
             "Trophy", "Bunkhouse", "Hall", "Pantry", "Dining",
@@ -427,7 +427,7 @@ internal static class CabinBuilder
         };
         // Types repeat through the list. With the usual fifteen rooms each entry is used once
         // before the last room is overridden.
-        for (int i = 0; i < rest.Count; i++) rest[i].type = fin[i % fin.Length];
+        for (int i = 0; i < rest.Count; i++) rest[i].type = roomTypes[i % roomTypes.Length];
         // The deepest room, with the highest id among ties, is the cellar. The exit ordering below
         // puts that same room first, so the cellar is the first candidate for an outside door.
         var cellar = rest.Last();
@@ -465,7 +465,7 @@ internal static class CabinBuilder
             if (tries >= 3000 || byCell.ContainsKey(c))   // only over ground rooms, unless growth stalls
             {
                 Up(c);
-                upPass.Add(ct(from, c));
+                upPass.Add(CellPair(from, c));
             }
         }
 
@@ -484,12 +484,12 @@ internal static class CabinBuilder
             // Only sides without a passage are considered. Sides facing an empty cell sort first,
             // so the door preferably leads straight outside. noLink then stops the loop pass from
             // opening a doorway on that side.
-            var sides = "NSEW".Where(sd => !links.Contains(ct(c, c + cu(sd))))
-                .OrderBy(sd => byCell.ContainsKey(c + cu(sd)) ? 1 : 0).ToList();
+            var sides = "NSEW".Where(sd => !links.Contains(CellPair(c, c + SideOffset(sd))))
+                .OrderBy(sd => byCell.ContainsKey(c + SideOffset(sd)) ? 1 : 0).ToList();
             if (sides.Count != 0)
             {
                 exitSide[r] = sides[0];
-                noLink.Add(ct(c, c + cu(sides[0])));
+                noLink.Add(CellPair(c, c + SideOffset(sides[0])));
             }
         }
 
@@ -515,10 +515,10 @@ internal static class CabinBuilder
                 // exit. Sides facing fewer neighbouring rooms on either storey sort first.
                 var sides = "NESW".Where(sd =>
                     {
-                        var key = ct(c, c + cu(sd));
+                        var key = CellPair(c, c + SideOffset(sd));
                         return !links.Contains(key) && !upPass.Contains(key) && !noLink.Contains(key);
                     })
-                    .OrderBy(sd => (byCell.ContainsKey(c + cu(sd)) ? 1 : 0) + (upCell.ContainsKey(c + cu(sd)) ? 1 : 0)).ToList();
+                    .OrderBy(sd => (byCell.ContainsKey(c + SideOffset(sd)) ? 1 : 0) + (upCell.ContainsKey(c + SideOffset(sd)) ? 1 : 0)).ToList();
                 if (sides.Count == 0) continue;
                 // Picks the room whose nearest anchor is farthest away. Example: with anchors
                 // (0.5,2) and (3,4), a room at (-2,0) scores min(3.20, 6.40) = 3.20.
@@ -542,8 +542,8 @@ internal static class CabinBuilder
             var bc = best.cells[0];
             // The flight's wall is removed from ground loops through noLink and from upper loops
             // through stairBlocked.
-            noLink.Add(ct(bc, bc + cu(bestSide)));
-            stairBlocked.Add(ct(bc, bc + cu(bestSide)));
+            noLink.Add(CellPair(bc, bc + SideOffset(bestSide)));
+            stairBlocked.Add(CellPair(bc, bc + SideOffset(bestSide)));
             // The opening runs from 2.4 m to 10.66 m along the flight (SU0 + 23 × 0.42) and 2.05 m
             // out from the wall. Taking min and max turns it into a box in room coordinates.
             // Example for 'N': x0+2.4..x0+10.66 by z1-2.05..z1.
@@ -566,7 +566,7 @@ internal static class CabinBuilder
             foreach (var d in new[] { new Vector2Int(1, 0), new Vector2Int(0, 1) })
             {
                 var n = c + d;
-                if (byCell.TryGetValue(n, out var other) && other != byCell[c] && !diag(c, n) && !noLink.Contains(ct(c, n)) && !links.Contains(ct(c, n)) && rnd.NextDouble() < .7)
+                if (byCell.TryGetValue(n, out var other) && other != byCell[c] && !AtGreatStair(c, n) && !noLink.Contains(CellPair(c, n)) && !links.Contains(CellPair(c, n)) && rnd.NextDouble() < .7)
                 {
                     Link(c, n);
                     groundLoops++;
@@ -583,8 +583,8 @@ internal static class CabinBuilder
             foreach (var sd in "NESW")
             {
                 if (Degree(r) >= 2) break;
-                var n = c + cu(sd);
-                if (byCell.ContainsKey(n) && !diag(c, n) && !noLink.Contains(ct(c, n)) && !links.Contains(ct(c, n)))
+                var n = c + SideOffset(sd);
+                if (byCell.ContainsKey(n) && !AtGreatStair(c, n) && !noLink.Contains(CellPair(c, n)) && !links.Contains(CellPair(c, n)))
                 {
                     Link(c, n);
                     groundLoops++;
@@ -597,9 +597,9 @@ internal static class CabinBuilder
             foreach (var d in new[] { new Vector2Int(1, 0), new Vector2Int(0, 1) })
             {
                 var n = c + d;
-                if (upCell.ContainsKey(n) && !stairBlocked.Contains(ct(c, n)) && !upPass.Contains(ct(c, n)) && rnd.NextDouble() < .75)
+                if (upCell.ContainsKey(n) && !stairBlocked.Contains(CellPair(c, n)) && !upPass.Contains(CellPair(c, n)) && rnd.NextDouble() < .75)
                 {
-                    upPass.Add(ct(c, n));
+                    upPass.Add(CellPair(c, n));
                     upperLoops++;
                 }
             }
@@ -612,10 +612,10 @@ internal static class CabinBuilder
             foreach (var sd in "NESW")
             {
                 if (UpDegree(r) >= 2) break;
-                var n = c + cu(sd);
-                if (upCell.ContainsKey(n) && !stairBlocked.Contains(ct(c, n)) && !upPass.Contains(ct(c, n)))
+                var n = c + SideOffset(sd);
+                if (upCell.ContainsKey(n) && !stairBlocked.Contains(CellPair(c, n)) && !upPass.Contains(CellPair(c, n)))
                 {
-                    upPass.Add(ct(c, n));
+                    upPass.Add(CellPair(c, n));
                     upperLoops++;
                 }
             }
@@ -776,15 +776,15 @@ internal static class CabinBuilder
         FY = 0f;
 
         // every third vent goes upstairs while both lists last
-        var nv = new List<(Vector3 at, Vector3 inward)>();
+        var ventOrder = new List<(Vector3 at, Vector3 inward)>();
         // Builds the vent order, taking every third slot from upstairs while both lists last and
         // the rest from downstairs. Example: D0, D1, U0, D2, D3, U1, then leftovers from whichever
         // list remains.
-        for (int tf = 0, tg = 0, th = 0; tg < ventDown.Count || th < ventUp.Count;)
+        for (int slot = 0, nextDown = 0, nextUp = 0; nextDown < ventDown.Count || nextUp < ventUp.Count;)
         {
-            if (tf % 3 == 2 && th < ventUp.Count || tg >= ventDown.Count) nv.Add(ventUp[th++]);
-            else nv.Add(ventDown[tg++]);
-            tf++;
+            if (slot % 3 == 2 && nextUp < ventUp.Count || nextDown >= ventDown.Count) ventOrder.Add(ventUp[nextUp++]);
+            else ventOrder.Add(ventDown[nextDown++]);
+            slot++;
         }
 
         // AI nodes: reuse the shell's nodes, add new ones for the remaining spots
@@ -834,18 +834,18 @@ internal static class CabinBuilder
             // heading to point into the room. Example: inward (0,0,-1) is yaw 180; a heading of 90
             // gives rotation 90. Extra vents beyond the spot count are shifted 1.3 m sideways per
             // wrap.
-            var (at, inward) = nv[i % nv.Count];
+            var (at, inward) = ventOrder[i % ventOrder.Count];
             var (deg, platform, away) = Facing(markObj[vents[i]], true);
             float yaw = Mathf.Atan2(inward.x, inward.z) * Mathf.Rad2Deg;
             vents[i].rotation = Quaternion.Euler(0, yaw - deg, 0);
-            vents[i].position = at + inward * .3f + Vector3.up * marked[vents[i]] + Vector3.Cross(Vector3.up, inward) * (float)(i / nv.Count) * 1.3f;
+            vents[i].position = at + inward * .3f + Vector3.up * marked[vents[i]] + Vector3.Cross(Vector3.up, inward) * (float)(i / ventOrder.Count) * 1.3f;
             if (i == 0) ventInfo = $"floorNode-derived local yaw {deg:F0} ({away}), back extent {platform:F2} m, flush +0.10 m";
         }
 
         // breaker on a kitchen wall without a doorway, apparatus in the cellar
         var kitchen = rest.FirstOrDefault(r => r.type == "Kitchen") ?? rest[0];
         string breakerInfo = "none";
-        if ((bool)breaker)
+        if (breaker)
         {
             var (p, inward) = WallPoint(kitchen, kitchen.gaps.Any(g => g.Item1 == 'N') ? 'S' : 'N', .33f, 0f);
             var (deg, platform, away) = Facing(markObj[breaker], false);
@@ -855,7 +855,7 @@ internal static class CabinBuilder
             breaker.position = p + inward * .15f + Vector3.up * (marked[breaker] > .3f ? marked[breaker] : 1.4f);
             breakerInfo = $"local yaw {deg:F0} ({away}), back {platform:F2}";
         }
-        if ((bool)lung)
+        if (lung)
         {
             var c = cellar.C(0);
             // 1.5 m south of the cellar's point c, at its original height plus 0.05 m.
@@ -905,7 +905,7 @@ internal static class CabinBuilder
         Plugin.Log.LogInfo($"[LakeNoodle] cabin: {rooms.Count} rooms ({string.Join(",", rest.Select(w => w.type + "@d" + w.depth))}), {passages.Count} passages, {walls.Tris + floors.Tris} tris, {cols.Count} colliders; hid {hidden} vanilla tiles; " +
             $"moved ETs {ets.Count} [{string.Join(",", ets.Select(m => m.id))}], vents {vents.Count}, breaker {breaker != null}, apparatus {lung != null}, scrap spawns {scraps.Count}, map objects {mapObjs.Count}, AI nodes {nodes.Count}->{Math.Max(nodes.Count, nodeSpots.Count)}; {extra} other placeholders dropped; doors {Doors.Count}.");
         Plugin.Log.LogInfo($"[LakeNoodle] cabin 1.0.10: {rooms.Count + up.Count} rooms ({rooms.Count} ground incl. Great Room, {up.Count} upstairs), loops {groundLoops} ground / {upperLoops} upper, stairwells {stairs.Count} [{string.Join(",", stairs.Select(st => "" + st.cells[0] + st.stairSide))}], doorways {GW}x{GH} m, passages {PH} m; exits {exitSide.Count}.");
-        Plugin.Log.LogInfo($"[LakeNoodle] cabin 1.0.7: second floor {up.Count} rooms ({string.Join(",", up.Select(u => u.type))}) at y+{LY}, {upPass.Count + 2} upper passages; vents {vents.Count} ({nv.Count(v => v.at.y > O.y + 2f)} upstairs spots) {ventInfo}; breaker {breakerInfo}; " +
+        Plugin.Log.LogInfo($"[LakeNoodle] cabin 1.0.7: second floor {up.Count} rooms ({string.Join(",", up.Select(u => u.type))}) at y+{LY}, {upPass.Count + 2} upper passages; vents {vents.Count} ({ventOrder.Count(v => v.at.y > O.y + 2f)} upstairs spots) {ventInfo}; breaker {breakerInfo}; " +
             $"searchable spots {searchSpots.Count} (scrap on furniture {Math.Min(onFurniture, scraps.Count)}/{scraps.Count}), openable chests {openables} (hover icon {icon != null}).");
     }
 
@@ -1339,9 +1339,9 @@ internal static class CabinBuilder
         }
         // The side order is a fixed function of the room id. Example: id 0 gives keys N 3, E 4, S
         // 3, W 2, so the order is W, N, S, E, with N before S because OrderBy keeps ties in order.
-        var buf = "NESW".OrderBy(sd => (sd + r.id * 7) % 5).ToArray();   // deterministic per-room side order
+        var sideOrder = "NESW".OrderBy(sd => (sd + r.id * 7) % 5).ToArray();   // deterministic per-room side order
         var c = r.C(0);
-        (Vector3 p, float yaw) hp(char side, float t, float inset)
+        (Vector3 p, float yaw) WallSpot(char side, float t, float inset)
         {
             // Returns the wall point and the yaw that faces into the room.
             var (p, inward) = WallPoint(r, side, t, inset);
@@ -1351,18 +1351,18 @@ internal static class CabinBuilder
         // Hang places decor only. Rest goes through Searchable, so it adds surfaces and scrap
         // spots.
         void Hang(string m, char side, float t, float inset, float y = 0, float dyaw = 0)
-        { var (p, yaw) = hp(side, t, inset); Model(m, p + Vector3.up * y, yaw + dyaw); }
+        { var (p, yaw) = WallSpot(side, t, inset); Model(m, p + Vector3.up * y, yaw + dyaw); }
 
         void Rest(string m, char side, float t, float inset, float y = 0, float dyaw = 0)
-        { var (p, yaw) = hp(side, t, inset); Searchable(m, p + Vector3.up * y, yaw + dyaw); }
+        { var (p, yaw) = WallSpot(side, t, inset); Searchable(m, p + Vector3.up * y, yaw + dyaw); }
 
         // This local P, an offset from the point r.C(0), hides the room-pitch constant P inside
         // Furnish.
         Vector3 P(float dx, float y, float dz) => W(c.x + dx, y, c.z + dz);
 
         // Every ordinary room gets a window on its fourth side and a lantern on its third.
-        Hang("CabinWindow", buf[3], -.65f, .02f, 1.7f, 0);
-        Hang("Lantern", buf[2], .85f, .25f);
+        Hang("CabinWindow", sideOrder[3], -.65f, .02f, 1.7f, 0);
+        Hang("Lantern", sideOrder[2], .85f, .25f);
 
         switch (r.type)
         {
@@ -1371,100 +1371,100 @@ internal static class CabinBuilder
                 Model("Bench", P(-1, 0, 0), 90);
                 Model("Bench", P(1, 0, 0), -90);
                 Model("Lantern", P(0, .82f, 0), 0);
-                Hang("MoosePlaque", buf[0], .65f, .05f, 2.2f, 0);
-                Hang("GoosePlaque", buf[1], -.65f, .05f, 2.1f, 0);
-                Rest("ShelfUnit", buf[1], .65f, .25f);
-                Rest("Chest", buf[2], -.65f, .45f);
+                Hang("MoosePlaque", sideOrder[0], .65f, .05f, 2.2f, 0);
+                Hang("GoosePlaque", sideOrder[1], -.65f, .05f, 2.1f, 0);
+                Rest("ShelfUnit", sideOrder[1], .65f, .25f);
+                Rest("Chest", sideOrder[2], -.65f, .45f);
                 break;
 
             case "Lounge":
             case "Trophy":
                 Model("Rug", P(0, 0, 0), 0);
                 Model("CoffeeTable", P(0, 0, 0), 0);
-                Hang("Sofa", buf[0], .65f, .6f);
-                Hang("Armchair", buf[1], .6f, .7f);
-                Hang("Armchair", buf[1], -.6f, .7f);
-                { var (p, yaw) = hp(buf[2], -.65f, .7f); AddFireLight(Model("Stove", p, yaw).transform); }
+                Hang("Sofa", sideOrder[0], .65f, .6f);
+                Hang("Armchair", sideOrder[1], .6f, .7f);
+                Hang("Armchair", sideOrder[1], -.6f, .7f);
+                { var (p, yaw) = WallSpot(sideOrder[2], -.65f, .7f); AddFireLight(Model("Stove", p, yaw).transform); }
                 Model("Canoe", P(0, r.h - 1.7f, 0), 90);
-                Hang("Paddle", buf[0], -.7f, .1f, .9f);
-                Rest("Chest", buf[0], -.65f, .45f);
-                Rest("Dresser", buf[3], .65f, .3f);
+                Hang("Paddle", sideOrder[0], -.7f, .1f, .9f);
+                Rest("Chest", sideOrder[0], -.65f, .45f);
+                Rest("Dresser", sideOrder[3], .65f, .3f);
                 if (r.type == "Trophy")
                 {
-                    Hang("MoosePlaque", buf[3], .65f, .05f, 2.3f, 0);
-                    Hang("GoosePlaque", buf[0], -.3f, .05f, 2.3f, 0);
+                    Hang("MoosePlaque", sideOrder[3], .65f, .05f, 2.3f, 0);
+                    Hang("GoosePlaque", sideOrder[0], -.3f, .05f, 2.3f, 0);
                 }
 
                 break;
 
             case "Bunkhouse":
             case "Bunkroom":
-                Hang("Bed", buf[0], -.65f, 1.05f);
-                Hang("Bed", buf[0], .65f, 1.05f);
-                Rest("Chest", buf[0], -.65f, 2.5f);
-                Rest("Chest", buf[0], .65f, 2.5f);
-                Hang("Bed", buf[1], .65f, 1.05f);
-                Rest("Nightstand", buf[1], .3f, .3f);
-                Hang("Lantern", buf[1], .3f, .3f, .56f);
+                Hang("Bed", sideOrder[0], -.65f, 1.05f);
+                Hang("Bed", sideOrder[0], .65f, 1.05f);
+                Rest("Chest", sideOrder[0], -.65f, 2.5f);
+                Rest("Chest", sideOrder[0], .65f, 2.5f);
+                Hang("Bed", sideOrder[1], .65f, 1.05f);
+                Rest("Nightstand", sideOrder[1], .3f, .3f);
+                Hang("Lantern", sideOrder[1], .3f, .3f, .56f);
                 Model("Rug", P(0, 0, 0), 90);
-                Rest("Dresser", buf[2], -.65f, .3f);
+                Rest("Dresser", sideOrder[2], -.65f, .3f);
                 break;
 
             case "Master":
-                Hang("Bed", buf[0], -.6f, 1.05f);
-                Rest("Nightstand", buf[0], -.93f, .25f);
-                Hang("Lantern", buf[0], -.93f, .25f, .56f);
-                Rest("Chest", buf[0], -.6f, 2.45f);
-                Rest("Dresser", buf[1], .65f, .3f);
-                Rest("ShelfUnit", buf[1], -.65f, .25f);
-                Hang("Armchair", buf[2], -.6f, .7f);
+                Hang("Bed", sideOrder[0], -.6f, 1.05f);
+                Rest("Nightstand", sideOrder[0], -.93f, .25f);
+                Hang("Lantern", sideOrder[0], -.93f, .25f, .56f);
+                Rest("Chest", sideOrder[0], -.6f, 2.45f);
+                Rest("Dresser", sideOrder[1], .65f, .3f);
+                Rest("ShelfUnit", sideOrder[1], -.65f, .25f);
+                Hang("Armchair", sideOrder[2], -.6f, .7f);
                 // The red rug is shrunk to fit a single room.
                 Model("RedRug", P(0, 0, 0), 0).transform.localScale = new(.75f, 1, .6f);
-                Hang("MoosePlaque", buf[2], .65f, .05f, 2.2f, 0);
+                Hang("MoosePlaque", sideOrder[2], .65f, .05f, 2.2f, 0);
                 break;
 
             case "Pantry":
             case "Kitchen":
-                Rest("Counter", buf[0], -.65f, .32f);
-                Rest("Counter", buf[0], .65f, .32f);
-                Rest("ShelfUnit", buf[1], .65f, .25f);
-                Rest("ShelfUnit", buf[1], -.65f, .25f);
-                Hang("Barrel", buf[2], -.75f, .5f);
-                Hang("Barrel", buf[2], -.6f, 1.2f);
-                Rest("Crate", buf[3], .7f, .5f);
+                Rest("Counter", sideOrder[0], -.65f, .32f);
+                Rest("Counter", sideOrder[0], .65f, .32f);
+                Rest("ShelfUnit", sideOrder[1], .65f, .25f);
+                Rest("ShelfUnit", sideOrder[1], -.65f, .25f);
+                Hang("Barrel", sideOrder[2], -.75f, .5f);
+                Hang("Barrel", sideOrder[2], -.6f, 1.2f);
+                Rest("Crate", sideOrder[3], .7f, .5f);
                 Searchable("SlabTable", P(0, 0, 0), 0);
                 break;
 
             case "Attic":
-                Rest("ShelfUnit", buf[0], -.65f, .25f);
-                Rest("ShelfUnit", buf[0], .65f, .25f);
-                Rest("ShelfUnit", buf[1], .65f, .25f);
-                Rest("Crate", buf[2], -.7f, .5f);
-                Rest("Crate", buf[2], -.45f, .5f, 0, 25);
-                Hang("Barrel", buf[1], -.7f, .5f);
-                Hang("Barrel", buf[3], .7f, .5f);
-                Rest("Chest", buf[3], -.3f, .45f);
-                Hang("Paddle", buf[2], .6f, .1f, .9f);
+                Rest("ShelfUnit", sideOrder[0], -.65f, .25f);
+                Rest("ShelfUnit", sideOrder[0], .65f, .25f);
+                Rest("ShelfUnit", sideOrder[1], .65f, .25f);
+                Rest("Crate", sideOrder[2], -.7f, .5f);
+                Rest("Crate", sideOrder[2], -.45f, .5f, 0, 25);
+                Hang("Barrel", sideOrder[1], -.7f, .5f);
+                Hang("Barrel", sideOrder[3], .7f, .5f);
+                Rest("Chest", sideOrder[3], -.3f, .45f);
+                Hang("Paddle", sideOrder[2], .6f, .1f, .9f);
                 break;
 
             case "Study":
                 Searchable("SlabTable", P(0, 0, 0), 0);
                 Model("Lantern", P(.4f, .82f, 0), 0);
                 Model("Armchair", P(0, 0, 1.4f), 180);
-                Hang("Armchair", buf[2], -.6f, .7f);
-                Rest("ShelfUnit", buf[0], -.65f, .25f);
-                Rest("ShelfUnit", buf[0], .65f, .25f);
-                Hang("MoosePlaque", buf[1], .65f, .05f, 2.2f, 0);
-                Hang("GoosePlaque", buf[1], -.65f, .05f, 2.1f, 0);
-                Rest("Chest", buf[2], .65f, .45f);
+                Hang("Armchair", sideOrder[2], -.6f, .7f);
+                Rest("ShelfUnit", sideOrder[0], -.65f, .25f);
+                Rest("ShelfUnit", sideOrder[0], .65f, .25f);
+                Hang("MoosePlaque", sideOrder[1], .65f, .05f, 2.2f, 0);
+                Hang("GoosePlaque", sideOrder[1], -.65f, .05f, 2.1f, 0);
+                Rest("Chest", sideOrder[2], .65f, .45f);
                 break;
 
             case "Landing":
                 Model("Rug", P(0, 0, 0), 90);
-                Hang("Bench", buf[0], .65f, .45f, 0, 90);
-                Rest("ShelfUnit", buf[1], -.65f, .25f);
-                Rest("Chest", buf[1], .65f, .45f);
-                Hang("GoosePlaque", buf[2], -.65f, .05f, 2.1f, 0);
+                Hang("Bench", sideOrder[0], .65f, .45f, 0, 90);
+                Rest("ShelfUnit", sideOrder[1], -.65f, .25f);
+                Rest("Chest", sideOrder[1], .65f, .45f);
+                Hang("GoosePlaque", sideOrder[2], -.65f, .05f, 2.1f, 0);
                 break;
 
             case "Cellar":
@@ -1475,22 +1475,22 @@ internal static class CabinBuilder
                     // hand.
                     Col(new(c.x + cp.x, r.h / 2 + FY, c.z + cp.z), new(.4f, r.h, .4f), 11);
                 }
-                { var (p, yaw) = hp(buf[0], .65f, .7f); AddFireLight(Model("Stove", p, yaw).transform); }
-                Hang("Barrel", buf[1], -.7f, .5f);
-                Hang("Barrel", buf[1], -.55f, 1.2f);
-                Rest("Crate", buf[2], .7f, .5f);
-                Rest("Crate", buf[2], .45f, .5f, 0, 20);
-                Hang("Canoe", buf[2], -.4f, 1.2f, 0, 90);
-                Rest("ShelfUnit", buf[3], .65f, .25f);
-                Rest("Chest", buf[1], .65f, .45f);
+                { var (p, yaw) = WallSpot(sideOrder[0], .65f, .7f); AddFireLight(Model("Stove", p, yaw).transform); }
+                Hang("Barrel", sideOrder[1], -.7f, .5f);
+                Hang("Barrel", sideOrder[1], -.55f, 1.2f);
+                Rest("Crate", sideOrder[2], .7f, .5f);
+                Rest("Crate", sideOrder[2], .45f, .5f, 0, 20);
+                Hang("Canoe", sideOrder[2], -.4f, 1.2f, 0, 90);
+                Rest("ShelfUnit", sideOrder[3], .65f, .25f);
+                Rest("Chest", sideOrder[1], .65f, .45f);
                 break;
 
             default:                                // halls and anything else: a crate, a barrel, a bench and a chest
-                Rest("Crate", buf[0], .7f, .5f);
-                Hang("Barrel", buf[1], -.7f, .5f);
-                Hang("Bench", buf[2], -.6f, .45f, 0, 90);
-                Hang("CabinWindow", buf[0], -.65f, .02f, 1.7f, 0);
-                Rest("Chest", buf[1], .65f, .45f);
+                Rest("Crate", sideOrder[0], .7f, .5f);
+                Hang("Barrel", sideOrder[1], -.7f, .5f);
+                Hang("Bench", sideOrder[2], -.6f, .45f, 0, 90);
+                Hang("CabinWindow", sideOrder[0], -.65f, .02f, 1.7f, 0);
+                Rest("Chest", sideOrder[1], .65f, .45f);
                 break;
         }
     }

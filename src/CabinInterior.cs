@@ -3,7 +3,7 @@
  * generated dungeon. Init binds an on/off setting and then installs two Harmony prefixes on
  * RoundManager. The first runs before floor generation and rewrites the level's flow list so the
  * manor entry is its only option. The second runs before the level is finished and passes the
- * dungeon's container object and the round's map seed to CabinBuilder. MB accumulates boxes and
+ * dungeon's container object and the round's map seed to CabinBuilder. MeshBuilder accumulates boxes and
  * cylinders under string material keys, and one Build call turns them into a single GameObject
  * with one submesh and one material per key.
  */
@@ -105,7 +105,7 @@ namespace LakeNoodle
     }
 
     /// <summary>Accumulates geometry grouped by material key; Build emits one GameObject with one submesh per key. Everything is built directly in world space, so the root is placed at the origin.</summary>
-    internal class MB
+    internal class MeshBuilder
     {
         /// <summary>
         /// Per-key geometry buffers. v, n and u grow in step, one entry per vertex, and t holds

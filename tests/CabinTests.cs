@@ -146,7 +146,7 @@ public class CabinTests : HostTest
     public void MBWindsEveryFaceOutwardAndOffsetsEachKeysIndices()
     {
         GameHost.StartGame();
-        var mb = new MB();
+        var mb = new MeshBuilder();
         mb.Box("cedarlog", Vector3.zero, new Vector3(1f, 2f, 3f), Quaternion.Euler(10f, 30f, 0f));
         mb.Cyl("rafter", Vector3.zero, new Vector3(1f, 2f, 0.5f), 0.3f);
         mb.Cyl("rafter", Vector3.zero, Vector3.up * 0.005f, 0.3f);       // shorter than a centimetre: no geometry
