@@ -222,9 +222,8 @@ internal class CabinRuntime : MonoBehaviour
                     // entranceId indexes the door list, clamped into range. With two doors, id 5
                     // uses door 1 and id -1 uses door 0.
                     var (pos, outw) = doors[Mathf.Clamp(et.entranceId, 0, doors.Count - 1)];
-                    var et_t = et.transform;
-                    et_t.position = pos + outw * 0.3f;
-                    et_t.rotation = Quaternion.LookRotation(outw);
+                    et.transform.position = pos + outw * 0.3f;
+                    et.transform.rotation = Quaternion.LookRotation(outw);
                     foreach (var r in et.GetComponentsInChildren<Renderer>(true)) r.enabled = false;
                     // disable child colliders; the root's own collider becomes our trigger box
                     foreach (var col in et.GetComponentsInChildren<Collider>(true))
