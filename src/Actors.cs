@@ -44,8 +44,7 @@ namespace LakeNoodle
                 // Without StartOfRound the scan ends here with seen cleared, so later frames turn
                 // toward the fallback target.
                 if (round == null) return;
-                var players = round.allPlayerScripts;
-                foreach (var p in players)
+                foreach (var p in round.allPlayerScripts)
                 {
                     if (p == null || !p.isPlayerControlled || p.isPlayerDead || p.isInsideFactory) continue;
                     float d = Vector3.Distance(p.transform.position, transform.position);
@@ -173,10 +172,10 @@ namespace LakeNoodle
             // Fog keeps updating even with sound off.
             if (!sound) return;
             // no outdoor calls while the local player is inside the factory
-            var gnm = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+            var player = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
             // Returning before the timers tick freezes them indoors, so calls continue from where
             // they stopped.
-            if (gnm != null && gnm.isInsideFactory) return;
+            if (player != null && player.isInsideFactory) return;
             loonT -= Time.deltaTime; paT -= Time.deltaTime;
 
             if (loonT <= 0f)

@@ -284,10 +284,10 @@ namespace LakeNoodle
             sceneHandle = scene.handle;
             flats.Clear();
             // Camp base: the ship's elevator position. Everything camp is a child of Root.
-            var SR = StartOfRound.Instance;
+            var sor = StartOfRound.Instance;
             // Uses a fixed point when there is no elevator transform; Y is dropped so heights stay
             // absolute.
-            O = SR.elevatorTransform != null ? new Vector3(SR.elevatorTransform.position.x, 0f, SR.elevatorTransform.position.z)
+            O = sor.elevatorTransform != null ? new Vector3(sor.elevatorTransform.position.x, 0f, sor.elevatorTransform.position.z)
                                              : new Vector3(2.8f, 0f, -14f);
             // Captured before Root is added, so HideVanilla, the entrance search and the nav bake
             // see only the scene's own roots.
@@ -298,14 +298,14 @@ namespace LakeNoodle
             // falling back to the same layer as the geometry.
             int L = LayerMask.NameToLayer("Room");
             if (L < 0) L = 0;
-            int NF = LayerMask.NameToLayer("Colliders"); if (NF < 0) NF = L;
+            int wallLayer = LayerMask.NameToLayer("Colliders"); if (wallLayer < 0) wallLayer = L;
             var lodgeAt = new Vector2(62, 25);
-            var twrAt   = new Vector2(-92, -45);               // fire tower
+            var towerAt = new Vector2(-92, -45);               // fire tower
             var boathouseAt = new Vector2(32, 63);
             var cabins  = new[] { new Vector2(45, -32), new Vector2(74, -6), new Vector2(84, 46) };
             // Must come before BuildTerrain because H reads flats; the target is BaseH, not H, so
             // each pad takes the natural height at its centre. Buildings get 9 m pads.
-            foreach (var b in new[] {lodgeAt, twrAt, boathouseAt}.Concat(cabins))
+            foreach (var b in new[] {lodgeAt, towerAt, boathouseAt}.Concat(cabins))
                 flats.Add((b, 9f, BaseH(b.x, b.y)));
             flats.Add((new Vector2(40, 6), 4f, BaseH(40, 6)));     // the moose's plinth
             // Terrain and water are both sampled from H, so their shapes already include the pads
@@ -315,7 +315,7 @@ namespace LakeNoodle
             // Buildings face the ship at the camp origin; lodge and tower are kept for
             // MoveEntrances.
             var lodge = Place("Lodge", lodgeAt, Face(lodgeAt, Vector2.zero), L, true);
-            var tower = Place("Tower", twrAt, Face(twrAt, Vector2.zero), L, true);
+            var tower = Place("Tower", towerAt, Face(towerAt, Vector2.zero), L, true);
             Place("Boathouse", boathouseAt, Face(boathouseAt, LakeC), L, true);
             // Cabins turn 15 degrees past facing the ship.
             foreach (var c in cabins) Place("Cabin", c, Face(c, Vector2.zero) + 15f, L, true);
@@ -339,11 +339,11 @@ namespace LakeNoodle
             Sign("Sign", new Vector2(18, 48), "LAKE ↑\n(it's wet)", 2.2f, 0.62f, 1.9f, L);
             Sign("Sign", new Vector2(46, 0), "DO NOT LOOK AT\nTHE MOOSE", 2.2f, 0.62f, 1.9f, L);
             // Trees keep 15 m from the buildings, dock, moose and big sign.
-            Trees(L, new[] { lodgeAt, twrAt, boathouseAt, new Vector2(-20, 60), new Vector2(40, 6), new Vector2(-12, -28) }.Concat(cabins).ToArray());
-            Boundary(NF);
+            Trees(L, new[] { lodgeAt, towerAt, boathouseAt, new Vector2(-20, 60), new Vector2(40, 6), new Vector2(-12, -28) }.Concat(cabins).ToArray());
+            Boundary(wallLayer);
             Shore(L);
             Island(L);
-            LakeWalls(NF);
+            LakeWalls(wallLayer);
             // Materials go on once all camp geometry exists.
             LNModels.ApplyMaterials(Root);
             // Needs the lodge and tower already placed and the scene's entrances still reachable

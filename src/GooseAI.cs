@@ -337,8 +337,8 @@ namespace LakeNoodle
                 if (Mathf.Abs(hit.position.y - transform.position.y) > 2.5f)
                     continue;
                 // reject points the scout cannot reach by a complete path
-                var gooseTestPath = new NavMeshPath();
-                if (!NavMesh.CalculatePath(transform.position, hit.position, NavMesh.AllAreas, gooseTestPath) || gooseTestPath.status != NavMeshPathStatus.PathComplete)
+                var path = new NavMeshPath();
+                if (!NavMesh.CalculatePath(transform.position, hit.position, NavMesh.AllAreas, path) || path.status != NavMeshPathStatus.PathComplete)
                     continue;
 
                 // Spawns with a random facing. The spawned goose is tagged as a gaggle companion.
@@ -578,10 +578,10 @@ namespace LakeNoodle
             if (isEnemyDead || peckCooldown > 0f || currentBehaviourStateIndex != 2)
                 return;
             // per-player 0.9s gate against stacked pecks
-            var localP0 = GameNetworkManager.Instance.localPlayerController;
+            var localPlayer = GameNetworkManager.Instance.localPlayerController;
             // A separate 0.9 s gate keyed on the local player applies across all geese, so two
             // geese touching the same player together land one peck.
-            if (localP0 != null && lastPeckAt.TryGetValue(localP0.playerClientId, out float last) && Time.time - last < 0.9f)
+            if (localPlayer != null && lastPeckAt.TryGetValue(localPlayer.playerClientId, out float last) && Time.time - last < 0.9f)
                 return;
             // Damage is applied only on the client whose own player was touched. Every other
             // client stops here.
@@ -590,8 +590,8 @@ namespace LakeNoodle
                 return;
 
             peckCooldown = 1.1f;
-            if (localP0 != null)
-                lastPeckAt[localP0.playerClientId] = Time.time;
+            if (localPlayer != null)
+                lastPeckAt[localPlayer.playerClientId] = Time.time;
             // The knockback points from the goose to the player, scaled to 6.
             player.DamagePlayer(Damage, true, true, CauseOfDeath.Bludgeoning, 0,
                 false, (player.transform.position - transform.position).normalized * 6f);

@@ -312,17 +312,16 @@ namespace LakeNoodle
                 if (added.Count > 0) t.terminalNodes.allKeywords = all.ToArray();
                 if (log || added.Count > 0)
                 {
-                    TerminalNode rn = routeResult;
                     // Finds the confirm option of the route node, and is used only to report its
                     // reroute flag and cost in the log.
-                    TerminalNode confirmNode = rn.terminalOptions?.FirstOrDefault(o => o != null && o.noun != null && o.noun.word == "confirm")?.result;
+                    TerminalNode confirmNode = routeResult.terminalOptions?.FirstOrDefault(o => o != null && o.noun != null && o.noun.word == "confirm")?.result;
                     // -1 means there is no round yet, or Level is not in StartOfRound.levels.
                     int idx = StartOfRound.Instance != null ? System.Array.IndexOf(StartOfRound.Instance.levels, Level) : -1;
                     Plugin.Log.LogInfo("[LakeNoodle] terminal: route noun '" + noun + "' + aliases ["
                         + string.Join(", ", Aliases.Where(a => a != noun && (added.Contains(a) || all.Any(k => k.name == "LakeNoodleAlias_" + a)))) + "]"
                         + (skipped.Count > 0 ? ", skipped [" + string.Join("; ", skipped) + "]" : "")
-                        + "; levelID " + Level.levelID + ", StartOfRound.levels index " + idx + "; route node '" + rn.name
-                        + "' buyRerouteToMoon " + rn.buyRerouteToMoon + " displayPlanetInfo " + rn.displayPlanetInfo + "; "
+                        + "; levelID " + Level.levelID + ", StartOfRound.levels index " + idx + "; route node '" + routeResult.name
+                        + "' buyRerouteToMoon " + routeResult.buyRerouteToMoon + " displayPlanetInfo " + routeResult.displayPlanetInfo + "; "
                         + "confirm node '" + confirmNode?.name + "' buyRerouteToMoon " + (confirmNode != null ? confirmNode.buyRerouteToMoon.ToString() : "?") + ", itemCost " + (confirmNode != null ? confirmNode.itemCost.ToString() : "?")
                         + ". Type: lake noodle (or noodle / 24) then confirm.");
                 }
@@ -342,7 +341,7 @@ namespace LakeNoodle
             {
                 if (l == null) return "";
                 // Keep one entry per enemy type (the one with the highest rarity).
-                List<SpawnableEnemyWithRarity> dedup = l.Where(x => (object)x != null && x.enemyType != null)
+                List<SpawnableEnemyWithRarity> dedup = l.Where(x => x != null && x.enemyType != null)
                     .GroupBy(x => x.enemyType).Select(g => g.OrderByDescending(x => x.rarity).First()).ToList();
                 // For example, Jester 10 and Jester 20 leave one Jester 20. Null entries and
                 // entries with no enemyType are also dropped. The list is rewritten only if its
@@ -434,7 +433,7 @@ namespace LakeNoodle
                 // a Lethal one.
                 int rarity = kv.Value.Count > 0 ? (int)Math.Round(kv.Value.Average()) : 10;
                 rarity = high ? Mathf.Clamp(rarity, 5, 22) : Mathf.Clamp(rarity, 8, 60);
-                SpawnableEnemyWithRarity dupe = mine.FirstOrDefault(x => (object)x != null && x.enemyType == t);
+                SpawnableEnemyWithRarity dupe = mine.FirstOrDefault(x => x != null && x.enemyType == t);
                 // An enemy already present keeps its own rarity clamped into the same band. If
                 // that rarity is 0 or below, it takes the merged value instead. It is not counted
                 // as added.
