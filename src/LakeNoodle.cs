@@ -55,7 +55,7 @@ public class Plugin : BaseUnityPlugin
         Reg("monitor video", () => MonitorVideo.Init());
         LakeLevel.AllEnemies = Config.Bind("Spawns", "AllEnemies", true, "24 Lake Noodle can spawn every enemy found on any other moon (vanilla + modded), at balanced mid-tier weights. false = Vow's list only.");
         LNCleanup.Init();
-        Log.LogInfo("Lake Noodle 1.0.11 loaded.");
+        Log.LogInfo("Lake Noodle " + MyPluginInfo.PLUGIN_VERSION + " loaded.");
     }
 
     // required boilerplate so NGO wires our [ClientRpc]/[NetworkVariable] methods

@@ -46,7 +46,7 @@ internal static class MonitorVideo
                     Plugin.Log.LogWarning("[LakeNoodle] monitor video: embedded mp4 missing.");
                     return null;
                 }
-                string target = Path.Combine(Application.temporaryCachePath, "LakeNoodle_preview_1.0.11.mp4");
+                string target = Path.Combine(Application.temporaryCachePath, "LakeNoodle_preview_" + MyPluginInfo.PLUGIN_VERSION + ".mp4");
                 // The file is rewritten only when it is missing or its size differs from the
                 // embedded stream, so the cached copy is reused.
                 if (!System.IO.File.Exists(target) || new FileInfo(target).Length != res.Length)

@@ -78,9 +78,7 @@ internal static class Prim
                     // 16 longitude steps. i = 16 wraps round to the same point as i = 0, which
                     // closes the ring.
                     float ph = i * Mathf.PI * 2 / 16;
-                    return t == "hemi"
-                        ? new Vector3(Mathf.Cos(th) * Mathf.Cos(ph), Mathf.Sin(th), Mathf.Cos(th) * Mathf.Sin(ph))
-                        : new Vector3(Mathf.Cos(th) * Mathf.Cos(ph), Mathf.Sin(th), Mathf.Cos(th) * Mathf.Sin(ph));
+                    return new Vector3(Mathf.Cos(th) * Mathf.Cos(ph), Mathf.Sin(th), Mathf.Cos(th) * Mathf.Sin(ph));
                 }
                 for (int j = 0; j < R; j++) for (int i = 0; i < 16; i++)
                     {
