@@ -1,4 +1,4 @@
-// The cabin interior (job 12): built on landing from the map seed, props snapped and exits posed, and the rules it rests on.
+// The cabin interior: built on landing from the map seed, props snapped and exits posed, and the rules it rests on.
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;

@@ -1,4 +1,4 @@
-// The camp on landing (job 7), the moose statue (job 8) and the lake atmosphere (job 9), then the rules they rest on.
+// The camp on landing, the moose statue and the lake atmosphere, then the rules they rest on.
 using System.Linq;
 using System.Reflection;
 using UnityEngine;

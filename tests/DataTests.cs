@@ -1,4 +1,4 @@
-// Job 1 (load) and the data rules under it: the audio curve, the primitive path's pivots and colliders, the mesh
+// Loading the plug-in and the data rules under it: the audio curve, the primitive path's pivots and colliders, the mesh
 // path's submesh rebasing, the material fallbacks and the primitives' outward winding.
 using System.Collections.Generic;
 using System.Linq;

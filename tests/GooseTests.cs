@@ -1,4 +1,4 @@
-// Job 10, the goose: the test goose meeting a player on the moon, then the rules its spawns, states, pecks, hits and
+// The goose: the test goose meeting a player on the moon, then the rules its spawns, states, pecks, hits and
 // power bookkeeping rest on. The goose reads its config once at registration, so tests set its statics and put them back.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// The round's jobs (2 moon, 3 tables, 4 route words, 5 merge, 6 ship offset, 11 scrap, 13 monitor video, 14 cleanup)
+// The round (the moon, its tables, route words, the enemy merge, the ship offset, scrap, the monitor video and cleanup)
 // through the host's flow, then the rules they rest on.
 using System;
 using System.IO;
