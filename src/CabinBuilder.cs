@@ -1190,25 +1190,24 @@ internal static class CabinBuilder
         // (0,0)–(1,0) covers x 6..8 along z = 0. A sill slab and a lintel panel span it, with log
         // jambs either side.
         bool alongX = a.x != b.x;
-        float y1 = PH;
         float line = alongX ? a.y * P : a.x * P;
         float s0 = (alongX ? a.x : a.y) * P + 6, s1 = s0 + 2;
         Func<float, float, float, Vector3> at = alongX ? (u, y, v) => W(u, y, v) : (u, y, v) => W(v, y, u);
         float mid = (s0 + s1) / 2;
         floors.Box("cabinplanks", at(mid, -.15f, line), alongX ? new Vector3(GW, PITCH, GH) : new Vector3(GH, PITCH, GW), Quaternion.identity, 1.6f);
         Col(at(mid, -.25f, line) - O, alongX ? new Vector3(GW, .5f, GH) : new Vector3(GH, .5f, GW), 8);
-        walls.Box("pinepanel", at(mid, y1 + .1f, line), alongX ? new Vector3(2.4f, .2f, 3.6f) : new Vector3(3.6f, .2f, 2.4f), Quaternion.identity, 2f);
-        Col(at(mid, y1 + .2f, line) - O, alongX ? new Vector3(2.4f, .4f, 3.6f) : new Vector3(3.6f, .4f, 2.4f), 11);
+        walls.Box("pinepanel", at(mid, PH + .1f, line), alongX ? new Vector3(2.4f, .2f, 3.6f) : new Vector3(3.6f, .2f, 2.4f), Quaternion.identity, 2f);
+        Col(at(mid, PH + .2f, line) - O, alongX ? new Vector3(2.4f, .4f, 3.6f) : new Vector3(3.6f, .4f, 2.4f), 11);
         foreach (float sgn in new[] { -1f, 1f })
         {
             // The jamb logs stand one log radius beyond half the doorway span from the line, and
             // each side gets one tall collider.
             float lv = line + sgn * (GW / 2 + R);          // jamb logs flanking the opening
-            for (float y = R; y < y1; y += PITCH)
+            for (float y = R; y < PH; y += PITCH)
             {
                 walls.Cyl("cedarlog", at(s0 - .1f, y, lv), at(s1 + .1f, y, lv), R, 10);
             }
-            Col(at(mid, y1 / 2, lv) - O, alongX ? new Vector3(2.4f, y1, .34f) : new Vector3(.34f, y1, 2.4f), 11);
+            Col(at(mid, PH / 2, lv) - O, alongX ? new Vector3(2.4f, PH, .34f) : new Vector3(.34f, PH, 2.4f), 11);
         }
     }
 
@@ -1238,24 +1237,22 @@ internal static class CabinBuilder
 
         // the stair up to the gallery along the east wall
         float sx = g.x1 - SVC;
-        int n = SN;
-        float run = SRUN;
-        float sz0 = edge - n * run;
-        for (int i = 0; i < n; i++)
+        float sz0 = edge - SN * SRUN;
+        for (int i = 0; i < SN; i++)
         {
-            float y = (i + 1) * .2f, sz = sz0 + run * (i + .5f);
-            floors.Box("cabinplanks", W(sx, y - .07f, sz), new Vector3(SWD, .14f, run + .04f), Quaternion.identity, 2);
-            Col(new Vector3(sx, y - .1f, sz), new Vector3(SWD, .2f, run), 8);
+            float y = (i + 1) * .2f, sz = sz0 + SRUN * (i + .5f);
+            floors.Box("cabinplanks", W(sx, y - .07f, sz), new Vector3(SWD, .14f, SRUN + .04f), Quaternion.identity, 2);
+            Col(new Vector3(sx, y - .1f, sz), new Vector3(SWD, .2f, SRUN), 8);
         }
         // The stringer's length and pitch come from the 4.6 m rise over the 9.66 m run.
-        float len = Mathf.Sqrt(deck * deck + n * run * n * run);
-        var q = Quaternion.Euler(-Mathf.Atan2(deck, n * run) * Mathf.Rad2Deg, 0, 0);
+        float len = Mathf.Sqrt(deck * deck + SN * SRUN * SN * SRUN);
+        var q = Quaternion.Euler(-Mathf.Atan2(deck, SN * SRUN) * Mathf.Rad2Deg, 0, 0);
         foreach (float dx in new[] { -.9f, .9f })
-            walls.Box("rafter", W(sx + dx, deck / 2 - .2f, sz0 + n * run / 2), new Vector3(.12f, .32f, len), q, 2);
+            walls.Box("rafter", W(sx + dx, deck / 2 - .2f, sz0 + SN * SRUN / 2), new Vector3(.12f, .32f, len), q, 2);
         walls.Cyl("carved", W(sx - SVC, 1, sz0), W(sx - SVC, deck + 1, edge), .05f, 8);
-        for (int i = 0; i <= n; i += 3)
+        for (int i = 0; i <= SN; i += 3)
         {
-            float sz = sz0 + run * i, y = .2f * i;
+            float sz = sz0 + SRUN * i, y = .2f * i;
             walls.Cyl("woodlight", W(sx - SVC, y, sz), W(sx - SVC, y + 1, sz), .04f, 8);
         }
         walls.Cyl("cedarlog", W(sx - SVC, 0, sz0), W(sx - SVC, 1.15f, sz0), .09f, 10);
