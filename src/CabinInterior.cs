@@ -111,24 +111,24 @@ namespace LakeNoodle
         /// Per-key geometry buffers. v, n and u grow in step, one entry per vertex, and t holds
         /// triangle indices into this key's own lists.
         /// </summary>
-        class S
+        class Buffers
         {
             public System.Collections.Generic.List<Vector3> v = new System.Collections.Generic.List<Vector3>();
             public System.Collections.Generic.List<Vector3> n = new System.Collections.Generic.List<Vector3>();
             public System.Collections.Generic.List<Vector2> u = new System.Collections.Generic.List<Vector2>();
             public System.Collections.Generic.List<int> t = new System.Collections.Generic.List<int>();
         }
-        readonly System.Collections.Generic.Dictionary<string, S> d = new System.Collections.Generic.Dictionary<string, S>();
+        readonly System.Collections.Generic.Dictionary<string, Buffers> byKey = new System.Collections.Generic.Dictionary<string, Buffers>();
         /// <summary>
         /// Get-or-create, so the first use of a key allocates its buffers.
         /// </summary>
-        S G(string k) { S s; if (!d.TryGetValue(k, out s)) d[k] = s = new S(); return s; }
+        Buffers Get(string k) { Buffers s; if (!byKey.TryGetValue(k, out s)) byKey[k] = s = new Buffers(); return s; }
 
         /// <summary>Capped cylinder from a to b. UV.x runs along the axis (one unit per 1.6 m),
         /// V around the ring; the caps get a small disc in the middle of the texture.</summary>
         public void Cyl(string key, Vector3 a, Vector3 b, float r, int sides = 10)
         {
-            var s = G(key);
+            var s = Get(key);
             // Axis segments shorter than 1 cm add no geometry. len is also needed for the UV
             // length.
             var ax = b - a; float len = ax.magnitude; if (len < 0.01f) return; ax /= len;
@@ -175,7 +175,7 @@ namespace LakeNoodle
         /// <summary>Box around c, rotated by rot, with every face's UVs scaled by 1/uvs.</summary>
         public void Box(string key, Vector3 c, Vector3 size, Quaternion rot, float uvs = 2f)
         {
-            var s = G(key); var h = size * 0.5f;
+            var s = Get(key); var h = size * 0.5f;
             // Every face gets its own 4 vertices so normals stay flat. That makes 24 vertices and
             // 12 triangles per box.
             var axes = new[] { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back };
@@ -204,7 +204,7 @@ namespace LakeNoodle
             }
         }
 
-        public int Tris => d.Values.Sum(s => s.t.Count / 3);
+        public int Tris => byKey.Values.Sum(s => s.t.Count / 3);
 
         /// <summary>Fraction of non-degenerate triangles whose indexed winding agrees with their own vertex normals.</summary>
         public float WindingOk()
@@ -212,7 +212,7 @@ namespace LakeNoodle
             // Triangles with near-zero area are skipped and do not count toward n. With no counted
             // triangles the result is 1.
             int bad = 0, n = 0;
-            foreach (var s in d.Values)
+            foreach (var s in byKey.Values)
                 for (int i = 0; i + 2 < s.t.Count; i += 3)
                 {
                     int a = s.t[i], b = s.t[i + 1], c = s.t[i + 2];
@@ -237,8 +237,8 @@ namespace LakeNoodle
             go.transform.rotation = Quaternion.identity;
             go.transform.SetParent(parent, true);
             // With no keys the object has no MeshFilter or MeshRenderer.
-            if (d.Count == 0) return go;
-            var keys = d.Keys.ToArray();
+            if (byKey.Count == 0) return go;
+            var keys = byKey.Keys.ToArray();
             var verts = new System.Collections.Generic.List<Vector3>();
             var norms = new System.Collections.Generic.List<Vector3>();
             var uvs = new System.Collections.Generic.List<Vector2>();
@@ -249,7 +249,7 @@ namespace LakeNoodle
             {
                 // Each key's indices are shifted by the vertex count already merged. Example: if
                 // the first key has 24 vertices, the second key's index 0 becomes 24.
-                var s = d[k]; int off = verts.Count;
+                var s = byKey[k]; int off = verts.Count;
                 verts.AddRange(s.v); norms.AddRange(s.n); uvs.AddRange(s.u);
                 subs.Add(s.t.Select(i => i + off).ToArray());
             }
