@@ -66,7 +66,7 @@ internal class ChestLid : MonoBehaviour
     internal BoxCollider box;   // player-walk collider (knee-high when open)
     internal InteractTrigger trig;
     bool open;
-    float a; // 0 = closed, -105° = open
+    float angle; // 0 = closed, -105° = open
 
     /// <summary>
     /// Toggle only flips state and resizes the collider; the lid's motion happens frame by frame in
@@ -90,8 +90,8 @@ internal class ChestLid : MonoBehaviour
     {
         if (lid == null) return;
         // At 320° per second, a full 105° swing takes about 0.33 s.
-        a = Mathf.MoveTowards(a, open ? -105f : 0f, 320f * Time.deltaTime);
-        lid.localRotation = Quaternion.Euler(a, 0f, 0f);
+        angle = Mathf.MoveTowards(angle, open ? -105f : 0f, 320f * Time.deltaTime);
+        lid.localRotation = Quaternion.Euler(angle, 0f, 0f);
     }
 }
 
